@@ -32,7 +32,7 @@ namespace Obnelin
                 return;
             }
 
-            string path = "";
+            string path = WindowsFileBrowser.SaveFile("Export Obnelin", "splat.obnelin", "obnelin", "Obnelin Files\0*.obnelin\0");
             if (string.IsNullOrEmpty(path)) return;
 
             // 1. Get Raw Data

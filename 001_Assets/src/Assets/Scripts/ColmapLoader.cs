@@ -721,7 +721,7 @@ public class ColmapLoader : MonoBehaviour
         yield return null; // Laisser souffler l'interface Unity
 
         // On ignore notre dossier "_refine_backups" généré pendant l'export
-        var subFolders = Directory.GetDirectories(rootPath).Where(dir => Path.GetFileName(dir) != "_refine_backups").ToArray();
+        var subFolders = Directory.GetDirectories(rootPath).Where(dir => Path.GetFileName(dir) != "_refine_backups").OrderBy(dir => dir, StringComparer.Ordinal).ToArray();
         
         for (int i = 0; i < subFolders.Length; i++)
         {
@@ -754,7 +754,7 @@ public class ColmapLoader : MonoBehaviour
     {
         bool hasColmap = File.Exists(Path.Combine(folderPath, "cameras.txt"));
         bool hasScanfile = Directory.GetFiles(folderPath, "*scan*.rawscan*").Length > 0;
-        bool hasImages = Directory.GetFiles(folderPath, "*.jpg").Length > 0 || Directory.GetFiles(folderPath, "*.png").Length > 0;
+        bool hasImages = Directory.GetFiles(folderPath, "*.jpg").Length > 0 || Directory.GetFiles(folderPath, "*.png").Length > 0 || Directory.GetFiles(folderPath, "*.tga").Length > 0;
 
         // On doit absolument avoir ou des images, ou du brut pour afficher quelque chose.
         // Si on a SFM mais pas d'images ni de scanfile, on ignore.
@@ -802,7 +802,7 @@ public class ColmapLoader : MonoBehaviour
             SetupCamerasForScan(parsedData.cameras, parsedData.poses, scan);
 
             // Fusion des bounds globales pour le Centering
-            if (loadedScans.Count == 0) pointCloudBounds = scan.bounds;
+            if (!loadedScans.Any(s => s.pointCount > 0)) pointCloudBounds = scan.bounds;
             else pointCloudBounds.Encapsulate(scan.bounds);
         }
 
@@ -817,7 +817,7 @@ public class ColmapLoader : MonoBehaviour
         // Support de plusieurs formats d'images
         var allFiles = Directory.GetFiles(folderPath, "*.png")
                         .Concat(Directory.GetFiles(folderPath, "*.tga"))
-                        .Concat(Directory.GetFiles(folderPath, "*.jpg")).ToArray();
+                        .Concat(Directory.GetFiles(folderPath, "*.jpg")).OrderBy(f => f, StringComparer.Ordinal).ToArray();
 
         foreach (var file in allFiles)
         {
@@ -912,6 +912,7 @@ public class ColmapLoader : MonoBehaviour
                 globalTimeline.RemoveAt(i);
             }
         }
+        for (int i = 0; i < globalTimeline.Count; i++) globalTimeline[i].scriptRef.index = i;
         _lastSelectedIndex = -1;
 
         // Lancer la reconstruction asynchrone lourde

@@ -129,7 +129,7 @@ public class WindowsContentManager : MonoBehaviour
             }
         }
 
-        if (statusText) statusText.text = "Process Finished !";
+        if (statusText && !statusText.text.StartsWith("Error")) statusText.text = "Process Finished !";
         transform.localScale = Vector3.zero;
 
         ProjectManager pm = FindObjectOfType<ProjectManager>();

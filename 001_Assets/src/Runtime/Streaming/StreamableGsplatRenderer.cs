@@ -43,6 +43,7 @@ namespace Gsplat.Streaming
         private class NodeRenderData
         {
             public SogActiveNode Node;
+            public SogChunk Chunk;
             public GsplatRendererImpl Renderer;
             public SogSplatData SplatData;
             public uint PendingSplatCount;
@@ -140,6 +141,7 @@ namespace Gsplat.Streaming
             StreamableAsset.Preset = preset;
             StreamableAsset.AutoLoad = false;
             StreamableAsset.LoadFromFile(filePath);
+            Initialize();
         }
 
         // === Asset Events ===
@@ -172,7 +174,7 @@ namespace Gsplat.Streaming
             var nodesToRemove = new List<SogActiveNode>();
             foreach (var kvp in _nodeRenderData)
             {
-                if (!visibleNodes.Contains(kvp.Key))
+                if (!visibleNodes.Contains(kvp.Key) || kvp.Value.Chunk != kvp.Key.Chunk)
                 {
                     nodesToRemove.Add(kvp.Key);
                 }
@@ -200,6 +202,7 @@ namespace Gsplat.Streaming
                             var renderData = new NodeRenderData
                             {
                                 Node = node,
+                                Chunk = node.Chunk,
                                 SplatData = splatData,
                                 Renderer = new GsplatRendererImpl((uint)splatData.Count, splatData.SHBands),
                                 PendingSplatCount = (uint)splatData.Count,

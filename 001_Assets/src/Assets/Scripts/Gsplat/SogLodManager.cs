@@ -198,6 +198,7 @@ namespace Gsplat.Streaming
                 if (activeNode.Chunk == null || activeNode.LodLevel != lodLevel)
                 {
                     activeNode.LodLevel = lodLevel;
+                    _chunkLoader.ReleaseChunk(activeNode.Chunk);
 
                     // 请求新的 Chunk
                     var filename = _metaData.filenames[lodEntry.file];

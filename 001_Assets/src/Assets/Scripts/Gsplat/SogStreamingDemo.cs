@@ -64,6 +64,7 @@ namespace Gsplat.Streaming
 
             // Start loading
             Debug.Log($"[SogStreamingDemo] Loading from: {MetaDataUrl}");
+            _renderer.Initialize();
             _asset.Load();
         }
 

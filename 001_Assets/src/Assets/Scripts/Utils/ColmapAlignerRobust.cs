@@ -161,6 +161,7 @@ public class ColmapAlignerRobust : MonoBehaviour
             Vector3 vxS = new Vector3(rotS.m00, rotS.m10, rotS.m20) * weightOrient;
             Vector3 vyS = new Vector3(rotS.m01, rotS.m11, rotS.m21) * weightOrient;
             Vector3 vzS = new Vector3(rotS.m02, rotS.m12, rotS.m22) * weightOrient;
+            vxS /= scale; vyS /= scale; vzS /= scale;
 
             Matrix4x4 rotT = refP[name].R_c2w;
             Vector3 vxT = new Vector3(rotT.m00, rotT.m10, rotT.m20) * weightOrient;

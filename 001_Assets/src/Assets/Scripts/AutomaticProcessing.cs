@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class AutomaticProcessing : MonoBehaviour
+{
+    public bool IsAutomaticProcessing;
+}

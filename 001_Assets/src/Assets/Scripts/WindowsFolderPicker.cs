@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class WindowsFolderPicker : MonoBehaviour
+{
+    public string _lastExportedPath;
+    public AutomaticProcessing automatic;
+}

@@ -1,0 +1,114 @@
+// Turns one input line into what the user did: a bound button or slider (send), the inspector (set), keys, pointer events, waiting, and what the screen shows.
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+public static class PlayerInput
+{
+    public static string Execute(string line)
+    {
+        string[] p = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        string output = "";
+        switch (p[0])
+        {
+            case "send": Send(Find(p[1]), p[2], p.Skip(3).ToArray()); break;
+            case "set": Set(Find(p[1]), p[2], string.Join(" ", p.Skip(3))); break;
+            case "key": EngineHost.HoldKeys(p.Skip(1).Select(k => Enum.Parse<KeyCode>(k, true)).ToArray()); break;
+            case "click": case "enter": case "exit": Pointer(p[0], Find(p[1]), p.Skip(2).ToArray()); break;
+            case "wait": EngineHost.RunFor(float.Parse(p[1], CultureInfo.InvariantCulture)); break;
+            case "show": output = Show(Find(p[1]).transform, 0); break;
+            default: throw new ArgumentException("Unknown input line: " + line);
+        }
+        if (output.Length > 0) Console.Write(output);
+        return output;
+    }
+
+    static GameObject Find(string name)
+    {
+        return GameObject.Find(name) ?? UnityEngine.Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject).FirstOrDefault(g => g.name == name)
+            ?? throw new ArgumentException("No object named " + name);
+    }
+
+    static void Send(GameObject go, string method, string[] args)
+    {
+        if (args.Length <= 1)
+        {
+            MethodInfo m = go.GetComponents<MonoBehaviour>().Select(c => c.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)).FirstOrDefault(x => x != null);
+            if (args.Length == 0 || m == null) go.SendMessage(method);
+            else go.SendMessage(method, Convert(args[0], m.GetParameters()[0].ParameterType));
+            return;
+        }
+        foreach (var c in go.GetComponents<MonoBehaviour>())
+        {
+            MethodInfo m = c.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            if (m != null) m.Invoke(c, m.GetParameters().Select((q, i) => Convert(args[i], q.ParameterType)).ToArray());
+        }
+    }
+
+    static void Set(GameObject go, string target, string value)
+    {
+        string[] t = target.Split('.');
+        Component c = go.GetComponents<Component>().First(x => x.GetType().Name == t[0]);
+        object owner = c;
+        for (int i = 1; i < t.Length; i++)
+        {
+            Type type = owner.GetType();
+            FieldInfo f = type.GetField(t[i], BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            PropertyInfo pr = f == null ? type.GetProperty(t[i]) : null;
+            Type valueType = f?.FieldType ?? pr.PropertyType;
+            if (i < t.Length - 1) { owner = f != null ? f.GetValue(owner) : pr.GetValue(owner); continue; }
+            object v = Convert(value, valueType);
+            if (f != null) f.SetValue(owner, v); else pr.SetValue(owner, v);
+        }
+    }
+
+    static object Convert(string s, Type type)
+    {
+        if (type == typeof(string)) return s;
+        if (type.IsEnum) return Enum.Parse(type, s, true);
+        if (type == typeof(Vector3)) { var v = s.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray(); return new Vector3(v[0], v[1], v[2]); }
+        if (typeof(UnityEngine.Object).IsAssignableFrom(type)) { var go = Find(s); return type == typeof(GameObject) ? go : (object)go.GetComponent(type); }
+        return System.Convert.ChangeType(s, type, CultureInfo.InvariantCulture);
+    }
+
+    static void Pointer(string kind, GameObject go, string[] mods)
+    {
+        var held = mods.Select(m => m == "shift" ? KeyCode.LeftShift : KeyCode.LeftControl).ToArray();
+        if (held.Length > 0) EngineHost.HoldKeys(held);
+        var data = new PointerEventData(null);
+        foreach (var c in go.GetComponents<MonoBehaviour>())
+        {
+            if (kind == "click" && c is IPointerClickHandler ch) ch.OnPointerClick(data);
+            if (kind == "enter" && c is IPointerEnterHandler eh) eh.OnPointerEnter(data);
+            if (kind == "exit" && c is IPointerExitHandler xh) xh.OnPointerExit(data);
+        }
+    }
+
+    static string Show(Transform t, int depth)
+    {
+        var sb = new StringBuilder();
+        var go = t.gameObject;
+        sb.Append(new string(' ', depth * 2)).Append(go.name).Append(go.activeSelf ? "" : " (inactive)");
+        if (t.localScale != Vector3.one) sb.Append(" scale=").Append(t.localScale.x.ToString(CultureInfo.InvariantCulture));
+        foreach (var c in go.GetComponents<Component>())
+        {
+            switch (c)
+            {
+                case TMP_InputField f: sb.Append(" input=\"").Append(f.text).Append('"'); break;
+                case TMP_Text x: sb.Append(" text=\"").Append(x.text).Append('"'); break;
+                case Button b: sb.Append(b.interactable ? " interactable" : " not-interactable"); break;
+                case Slider s: sb.Append(" value=").Append(s.value.ToString(CultureInfo.InvariantCulture)); break;
+                case RawImage r when r.texture != null: sb.Append(" image=").Append(r.texture.width).Append('x').Append(r.texture.height); break;
+            }
+        }
+        sb.Append('\n');
+        if (depth < 3) foreach (Transform child in t) sb.Append(Show(child, depth + 1));
+        return sb.ToString();
+    }
+}

@@ -1,0 +1,28 @@
+// The Unity player's part: builds the scene, runs frames, and turns each line of standard input into what the user did.
+using System;
+using UnityEngine;
+
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+        int t = Array.IndexOf(args, "--tokenize");
+        if (t >= 0)
+        {
+            var tokenizer = new SimpleBPETokenizer();
+            tokenizer.Load(args[t + 1], args[t + 2]);
+            Console.WriteLine(string.Join(" ", tokenizer.Encode(args[t + 3])));
+            return;
+        }
+        SceneBuilder.Build(args);
+        EngineHost.Step();
+        string line;
+        while ((line = Console.In.ReadLine()) != null)
+        {
+            if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) continue;
+            PlayerInput.Execute(line);
+            EngineHost.Step();
+        }
+        EngineHost.RunFor(1f);
+    }
+}

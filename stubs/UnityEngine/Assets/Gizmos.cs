@@ -1,0 +1,11 @@
+// Stand-in for UnityEngine.Gizmos (UnityEngine): editor drawing, a no-op here.
+namespace UnityEngine
+{
+    public static class Gizmos
+    {
+        public static Color color;
+        public static void DrawWireCube(Vector3 center, Vector3 size) { }
+        public static void DrawLine(Vector3 from, Vector3 to) { }
+        public static void DrawSphere(Vector3 center, float radius) { }
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Every test runs the scene that the example builds, on one engine reset between tests.
+public abstract class SceneTest : IDisposable
+{
+    protected readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "scan-tests", Guid.NewGuid().ToString("N"))).FullName;
+
+    protected SceneTest()
+    {
+        EngineHost.Reset();
+        EngineHost.PersistentDataPath = Path.Combine(Dir, "data");
+    }
+
+    protected void Build(params string[] args)
+    {
+        SceneBuilder.Build(args);
+        EngineHost.Step();
+    }
+
+    protected static T Find<T>(string objectName) => GameObject.Find(objectName).GetComponent<T>();
+
+    protected static string Run(string inputLine)
+    {
+        string shown = PlayerInput.Execute(inputLine);
+        EngineHost.Step();
+        return shown;
+    }
+
+    protected static bool Until(Func<bool> done, float seconds = 20f) => EngineHost.RunUntil(done, seconds);
+
+    public void Dispose()
+    {
+        EngineHost.Reset();
+        try { Directory.Delete(Dir, true); } catch (IOException) { }
+    }
+}
