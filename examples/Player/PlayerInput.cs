@@ -15,25 +15,31 @@ public static class PlayerInput
     {
         string[] p = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         string output = "";
-        switch (p[0])
+        if (p[0] == "key") EngineHost.HoldKeys(p.Skip(1).Select(k => Enum.Parse<KeyCode>(k, true)).ToArray());
+        else if (p[0] == "wait") EngineHost.RunFor(float.Parse(p[1], CultureInfo.InvariantCulture));
+        else
         {
-            case "send": Send(Find(p[1]), p[2], p.Skip(3).ToArray()); break;
-            case "set": Set(Find(p[1]), p[2], string.Join(" ", p.Skip(3))); break;
-            case "key": EngineHost.HoldKeys(p.Skip(1).Select(k => Enum.Parse<KeyCode>(k, true)).ToArray()); break;
-            case "click": case "enter": case "exit": Pointer(p[0], Find(p[1]), p.Skip(2).ToArray()); break;
-            case "wait": EngineHost.RunFor(float.Parse(p[1], CultureInfo.InvariantCulture)); break;
-            case "show": output = Show(Find(p[1]).transform, 0); break;
-            default: throw new ArgumentException("Unknown input line: " + line);
+            // An object's name may hold spaces ("Main Camera"): the longest run of words that names one.
+            int n = p.Length - 1;
+            while (n > 1 && Lookup(string.Join(" ", p.Skip(1).Take(n))) == null) n--;
+            GameObject go = Find(string.Join(" ", p.Skip(1).Take(n)));
+            string[] rest = p.Skip(1 + n).ToArray();
+            switch (p[0])
+            {
+                case "send": Send(go, rest[0], rest.Skip(1).ToArray()); break;
+                case "set": Set(go, rest[0], string.Join(" ", rest.Skip(1))); break;
+                case "click": case "enter": case "exit": Pointer(p[0], go, rest); break;
+                case "show": output = Show(go.transform, 0); break;
+                default: throw new ArgumentException("Unknown input line: " + line);
+            }
         }
         if (output.Length > 0) Console.Write(output);
         return output;
     }
 
-    static GameObject Find(string name)
-    {
-        return GameObject.Find(name) ?? UnityEngine.Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject).FirstOrDefault(g => g.name == name)
-            ?? throw new ArgumentException("No object named " + name);
-    }
+    static GameObject Lookup(string name) => GameObject.Find(name) ?? UnityEngine.Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
+
+    static GameObject Find(string name) => Lookup(name) ?? throw new ArgumentException("No object named " + name);
 
     static void Send(GameObject go, string method, string[] args)
     {
@@ -96,6 +102,7 @@ public static class PlayerInput
         var go = t.gameObject;
         sb.Append(new string(' ', depth * 2)).Append(go.name).Append(go.activeSelf ? "" : " (inactive)");
         if (t.localScale != Vector3.one) sb.Append(" scale=").Append(t.localScale.x.ToString(CultureInfo.InvariantCulture));
+        if (t.position != Vector3.zero) sb.Append(" position=").Append(t.position.ToString());
         foreach (var c in go.GetComponents<Component>())
         {
             switch (c)
@@ -104,6 +111,7 @@ public static class PlayerInput
                 case TMP_Text x: sb.Append(" text=\"").Append(x.text).Append('"'); break;
                 case Button b: sb.Append(b.interactable ? " interactable" : " not-interactable"); break;
                 case Slider s: sb.Append(" value=").Append(s.value.ToString(CultureInfo.InvariantCulture)); break;
+                case Michsky.MUIP.ButtonManager m when m.buttonIcon != null: sb.Append(" icon=\"").Append(m.buttonIcon.name).Append('"'); break;
                 case RawImage r when r.texture != null: sb.Append(" image=").Append(r.texture.width).Append('x').Append(r.texture.height); break;
             }
         }
