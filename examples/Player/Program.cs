@@ -19,7 +19,9 @@ public static class Program
         string line;
         while ((line = Console.In.ReadLine()) != null)
         {
-            if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) continue;
+            int comment = line.IndexOf('#');
+            if (comment >= 0) line = line.Substring(0, comment);
+            if (line.Trim().Length == 0) continue;
             PlayerInput.Execute(line);
             EngineHost.Step();
         }

@@ -754,7 +754,7 @@ public class ColmapLoader : MonoBehaviour
     {
         bool hasColmap = File.Exists(Path.Combine(folderPath, "cameras.txt"));
         bool hasScanfile = Directory.GetFiles(folderPath, "*scan*.rawscan*").Length > 0;
-        bool hasImages = Directory.GetFiles(folderPath, "*.jpg").Length > 0 || Directory.GetFiles(folderPath, "*.png").Length > 0 || Directory.GetFiles(folderPath, "*.tga").Length > 0;
+        bool hasImages = Directory.GetFiles(folderPath, "*.jpg").Length > 0 || Directory.GetFiles(folderPath, "*.png").Length > 0;
 
         // On doit absolument avoir ou des images, ou du brut pour afficher quelque chose.
         // Si on a SFM mais pas d'images ni de scanfile, on ignore.
