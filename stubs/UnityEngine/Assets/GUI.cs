@@ -5,8 +5,7 @@ namespace UnityEngine
 {
     public class GUIStyle
     {
-        public string name;
-        public static implicit operator GUIStyle(string name) => new GUIStyle { name = name };
+        public static implicit operator GUIStyle(string name) => new GUIStyle();
     }
 
     public static class GUILayout
@@ -14,13 +13,10 @@ namespace UnityEngine
         public static List<string> Shown = new List<string>();
         internal static string PendingGuiClick;
         internal static void BeginPass() => Shown.Clear();
-        internal static void Reset() { Shown.Clear(); PendingGuiClick = null; GUIUtility.systemCopyBuffer = ""; Graphics.DrawProceduralCount = 0; RenderTexture.active = null; }
+        internal static void Reset() { Shown.Clear(); PendingGuiClick = null; GUIUtility.systemCopyBuffer = ""; RenderTexture.active = null; Graphics.DrawProceduralCount = 0; }
 
-        public static void BeginArea(Rect screenRect) { }
         public static void BeginArea(Rect screenRect, string text, GUIStyle style) => Shown.Add(text);
         public static void EndArea() { }
-        public static void BeginVertical() { }
-        public static void EndVertical() { }
         public static void Space(float pixels) { }
         public static void Label(string text) => Shown.Add(text);
         public static bool Button(string text)

@@ -21,11 +21,6 @@ namespace UnityEngine
             using var r = new JsonTextReader(new StringReader(json));
             return Serializer.Deserialize(r, type) ?? (type.IsValueType ? Activator.CreateInstance(type) : null);
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            using var r = new JsonTextReader(new StringReader(json));
-            Serializer.Populate(r, objectToOverwrite);
-        }
         public static string ToJson(object obj, bool prettyPrint = false)
         {
             if (obj == null) return "";

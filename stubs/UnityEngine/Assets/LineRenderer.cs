@@ -8,9 +8,8 @@ namespace UnityEngine
     {
         List<Vector3> points = new List<Vector3>();
         public Material material;
-        public bool useWorldSpace = true, loop;
+        public bool useWorldSpace = true;
         public float widthMultiplier = 1f, startWidth = 1f, endWidth = 1f;
-        public Color startColor = Color.white, endColor = Color.white;
         public int positionCount
         {
             get => points.Count;
@@ -19,6 +18,5 @@ namespace UnityEngine
         public void SetPosition(int index, Vector3 position) => points[index] = position;
         public Vector3 GetPosition(int index) => points[index];
         public void SetPositions(Vector3[] positions) { for (int i = 0; i < Math.Min(positions.Length, points.Count); i++) points[i] = positions[i]; }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, points.Count); points.CopyTo(0, positions, 0, n); return n; }
     }
 }

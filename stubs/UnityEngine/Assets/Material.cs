@@ -12,21 +12,14 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        public Shader shader;
-        public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
-        public Material(Material source) { shader = source.shader; name = source.name; values = new Dictionary<string, object>(source.values); }
+        public Material(Shader shader) { name = shader?.name ?? ""; }
+        public Material(Material source) { name = source.name; values = new Dictionary<string, object>(source.values); }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public bool HasProperty(string name) => values.ContainsKey(name);
         public void SetFloat(string name, float value) => values[name] = value;
         public float GetFloat(string name) => values.TryGetValue(name, out var v) ? Convert.ToSingle(v) : 0f;
-        public void SetInt(string name, int value) => values[name] = value;
-        public int GetInt(string name) => values.TryGetValue(name, out var v) ? Convert.ToInt32(v) : 0;
-        public void SetVector(string name, Vector4 value) => values[name] = value;
         public void SetColor(string name, Color value) => values[name] = value;
         public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : new Color(1, 1, 1, 1);
         public void SetBuffer(string name, ComputeBuffer value) => values[name] = value;
-        public void SetBuffer(string name, GraphicsBuffer value) => values[name] = value;
-        public object GetBuffer(string name) => values.TryGetValue(name, out var v) ? v : null;
     }
 }

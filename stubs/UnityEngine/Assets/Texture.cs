@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
 
     public class Texture : Object
     {
@@ -16,11 +15,8 @@ namespace UnityEngine
         public int width { get; protected set; }
         public int height { get; protected set; }
         public FilterMode filterMode = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode;
         internal void Size(int w, int h) { width = w; height = h; px = new Color32[w * h]; }
         internal static Color ToColor(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        internal static Color32 To32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
-        static byte B(float f) => (byte)Math.Round(Math.Clamp(f, 0f, 1f) * 255f);
     }
 
     public class Texture2D : Texture
@@ -29,23 +25,16 @@ namespace UnityEngine
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false) { format = textureFormat; Size(width, height); }
 
-        public bool Reinitialize(int w, int h) { Size(w, h); return true; }
-        public bool Reinitialize(int w, int h, TextureFormat f, bool hasMipMap) { format = f; Size(w, h); return true; }
-        public bool Resize(int w, int h) => Reinitialize(w, h);
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         public Color32[] GetPixels32() => (Color32[])px.Clone();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, px, px.Length);
-        public Color[] GetPixels() => GetPixels(0, 0, width, height);
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
             var r = new Color[blockWidth * blockHeight];
             for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = ToColor(px[(y + j) * width + x + i]);
             return r;
         }
-        public void SetPixels(Color[] colors) { for (int i = 0; i < px.Length; i++) px[i] = To32(colors[i]); }
-        public Color GetPixel(int x, int y) => ToColor(px[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)]);
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) px[y * width + x] = To32(c); }
 
         int Bpp => format switch { TextureFormat.RGB24 => 3, TextureFormat.Alpha8 or TextureFormat.R8 => 1, _ => 4 };
         public void LoadRawTextureData(byte[] data)
@@ -55,18 +44,6 @@ namespace UnityEngine
             for (int i = 0, o = 0; i < px.Length; i++, o += n)
                 px[i] = n == 1 ? new Color32(data[o], data[o], data[o], 255) : n == 3 ? new Color32(data[o], data[o + 1], data[o + 2], 255)
                     : format == TextureFormat.ARGB32 ? new Color32(data[o + 1], data[o + 2], data[o + 3], data[o]) : new Color32(data[o], data[o + 1], data[o + 2], data[o + 3]);
-        }
-        public byte[] GetRawTextureData()
-        {
-            int n = Bpp; var d = new byte[px.Length * n];
-            for (int i = 0, o = 0; i < px.Length; i++, o += n)
-            {
-                var c = px[i];
-                if (n == 1) d[o] = c.r;
-                else if (format == TextureFormat.ARGB32) { d[o] = c.a; d[o + 1] = c.r; d[o + 2] = c.g; d[o + 3] = c.b; }
-                else { d[o] = c.r; d[o + 1] = c.g; d[o + 2] = c.b; if (n == 4) d[o + 3] = c.a; }
-            }
-            return d;
         }
 
         public bool LoadImage(byte[] data, bool markNonReadable = false)

@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine.Networking.UnityWebRequest / DownloadHandler (UnityEngine.Networking): http(s) through a shared HttpClient on a background task; file:// URLs and plain paths from disk.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Text;
@@ -9,11 +8,10 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         public byte[] data { get; internal set; }
         public string text => data == null ? "" : Encoding.UTF8.GetString(data);
-        public void Dispose() { }
     }
 
     public class DownloadHandlerBuffer : DownloadHandler { }
@@ -22,29 +20,23 @@ namespace UnityEngine.Networking
     {
         public UnityWebRequest webRequest { get; internal set; }
         public override bool isDone => webRequest.isDone;
-        public override float progress => webRequest.downloadProgress;
     }
 
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
         static readonly HttpClient Http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
-        readonly Dictionary<string, string> headers = new Dictionary<string, string>();
         readonly CancellationTokenSource cts = new CancellationTokenSource();
         volatile bool done;
         public string url, method;
         public int timeout;
         public DownloadHandler downloadHandler;
         public Result result { get; private set; }
-        public long responseCode { get; private set; }
         public string error { get; private set; }
-        public float downloadProgress { get; private set; }
         public bool isDone => done;
 
         public UnityWebRequest(string url, string method = "GET") { this.url = url; this.method = method; }
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri) { downloadHandler = new DownloadHandlerBuffer() };
-        public void SetRequestHeader(string name, string value) => headers[name] = value;
-
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (timeout > 0) cts.CancelAfter(timeout * 1000);
@@ -60,10 +52,9 @@ namespace UnityEngine.Networking
                 if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 {
                     var req = new HttpRequestMessage(new HttpMethod(method), url);
-                    foreach (var h in headers) req.Headers.TryAddWithoutValidation(h.Key, h.Value);
                     using var resp = await Http.SendAsync(req, cts.Token);
                     body = await resp.Content.ReadAsByteArrayAsync(cts.Token);
-                    responseCode = (long)resp.StatusCode;
+                    long responseCode = (long)resp.StatusCode;
                     if (responseCode >= 400) Finish(Result.ProtocolError, $"HTTP/1.1 {responseCode} {resp.ReasonPhrase}", body);
                     else Finish(Result.Success, null, body);
                 }
@@ -84,7 +75,7 @@ namespace UnityEngine.Networking
             {
                 if (done) return;
                 if (downloadHandler != null) downloadHandler.data = body;
-                result = r; error = err; downloadProgress = 1f; done = true;
+                result = r; error = err; done = true;
             }
         }
 

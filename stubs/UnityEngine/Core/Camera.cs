@@ -3,10 +3,10 @@ namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-        public float aspect { get; set; } = 16f / 9f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
+        public float fieldOfView { get; } = 60f;
+        public float aspect { get; } = 16f / 9f;
+        public float nearClipPlane { get; } = 0.3f;
+        public float farClipPlane { get; } = 1000f;
         public Matrix4x4 projectionMatrix => Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
         public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
         public static Camera main
@@ -15,7 +15,7 @@ namespace UnityEngine
             {
                 foreach (var g in Scene.All)
                     if (g.tag == "MainCamera" && g.activeInHierarchy)
-                        foreach (var c in g.comps) if (c is Camera cam && cam.enabled) return cam;
+                        foreach (var c in g.comps) if (c is Camera cam) return cam;
                 return null;
             }
         }

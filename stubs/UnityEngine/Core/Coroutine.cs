@@ -10,7 +10,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
-        internal IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
         object wait;
@@ -37,10 +36,8 @@ namespace UnityEngine
             }
         }
 
-        internal bool Ready(bool endOfFrame)
+        internal bool Ready()
         {
-            if (wait is WaitForEndOfFrame) return endOfFrame;
-            if (endOfFrame) return false;
             switch (wait)
             {
                 case Coroutine c: return c.done;
@@ -56,5 +53,4 @@ namespace UnityEngine
         internal float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 }

@@ -14,8 +14,8 @@ namespace UnityEngine
         internal static MainThreadContext Context = new MainThreadContext();
         static double lastFrame;
         static string dataPath;
-        public static string ProductName { get; set; } = "Branenia";
-        public static string Version { get; set; } = "1.0";
+        public static string ProductName { get; } = "Branenia";
+        public static string Version { get; } = "1.0";
         public static List<(LogType type, string message)> Logs { get; } = new List<(LogType, string)>();
 
         public static string PersistentDataPath
@@ -39,15 +39,11 @@ namespace UnityEngine
             float dt = (float)Math.Min(now - lastFrame, Time.maximumDeltaTime);
             lastFrame = now;
             Time.frameCount++;
-            Time.unscaledDeltaTime = dt;
-            Time.unscaledTime += dt;
-            Time.deltaTime = dt * Time.timeScale;
-            Time.time += Time.deltaTime;
+            Time.time += dt;
             Input.BeginFrame();
             Scene.Frame();
             Input.EndFrame();
         }
-        public static void RunFrames(int n) { for (int i = 0; i < n; i++) Step(); }
         public static void RunFor(float seconds)
         {
             var end = Clock.Elapsed.TotalSeconds + seconds;
@@ -73,12 +69,10 @@ namespace UnityEngine
             Scene.Clear();
             Context = new MainThreadContext();
             EnsureContext(true);
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0;
+            Time.time = 0;
             Time.frameCount = 0;
-            Time.timeScale = 1f;
             lastFrame = Clock.Elapsed.TotalSeconds;
-            Input.Held.Clear(); Input.Last.Clear(); Input.Next.Clear();
-            Input.mousePosition = Vector3.zero;
+            Input.Held.Clear(); Input.Next.Clear();
             GUILayout.Reset();
             lock (Logs) Logs.Clear();
         }

@@ -6,7 +6,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
 
     public sealed class GameObject : Object
     {
@@ -16,7 +15,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -26,12 +24,10 @@ namespace UnityEngine
             foreach (var t in components) AddComponent(t);
         }
 
-        public GameObject gameObject => this;
         public Transform transform => tr;
         public bool activeSelf => active;
         public bool activeInHierarchy => !destroyed && active && (tr.parent == null || tr.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { if (active == value) return; active = value; Scene.RefreshTree(this); }
-        public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
@@ -43,7 +39,6 @@ namespace UnityEngine
                 if (type == typeof(RectTransform) && !(tr is RectTransform)) Scene.SwapToRect(this);
                 return type.IsInstanceOfType(tr) ? tr : null;
             }
-            if (type.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(type) != null) return null;
             var c = Scene.Create(this, type);
             if (c is MonoBehaviour b) Scene.Refresh(b);
             return c;
@@ -52,15 +47,9 @@ namespace UnityEngine
         public T GetComponent<T>() { foreach (var c in comps) if (c is T t && !c.destroyed) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in comps) if (type.IsInstanceOfType(c) && !c.destroyed) return c; return null; }
         public T[] GetComponents<T>() => comps.OfType<T>().ToArray();
-        public Component[] GetComponents(Type type) => comps.Where(type.IsInstanceOfType).ToArray();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => Scene.InChildren(this, includeInactive).SelectMany(g => g.comps).FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Scene.InChildren(this, includeInactive).SelectMany(g => g.comps.OfType<T>()).ToArray();
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
+        public void SendMessage(string methodName) => SendMessage(methodName, null);
+        public void SendMessage(string methodName, object value)
         {
             EngineHost.EnsureContext();
             bool found = false;
@@ -78,7 +67,7 @@ namespace UnityEngine
                 try { m.Invoke(c, BindingFlags.DoNotWrapExceptions, null, args, null); }
                 catch (Exception e) { Debug.LogException(e, c); }
             }
-            if (!found && options == SendMessageOptions.RequireReceiver)
+            if (!found)
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
         }
         static object Convert(object v, Type t)
@@ -89,23 +78,7 @@ namespace UnityEngine
             return v;
         }
 
-        public static GameObject Find(string name)
-        {
-            if (name.Contains('/'))
-            {
-                var parts = name.Trim('/').Split('/');
-                foreach (var r in Scene.Roots.ToArray())
-                    if (r.name == parts[0] && r.gameObject.activeInHierarchy)
-                    {
-                        var t = parts.Length == 1 ? r : r.Find(string.Join("/", parts.Skip(1)));
-                        if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                    }
-                return null;
-            }
-            return Scene.All.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
-        }
+        public static GameObject Find(string name) => Scene.All.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         public static GameObject[] FindGameObjectsWithTag(string tag) => Scene.All.Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
-        public static GameObject FindWithTag(string tag) => Scene.All.FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
     }
 }

@@ -18,16 +18,10 @@ namespace UnityEngine
 
     public class Input
     {
-        internal static HashSet<KeyCode> Held = new HashSet<KeyCode>(), Last = new HashSet<KeyCode>(), Next = new HashSet<KeyCode>();
+        internal static HashSet<KeyCode> Held = new HashSet<KeyCode>(), Next = new HashSet<KeyCode>();
         internal static void BeginFrame() { Held = Next; Next = new HashSet<KeyCode>(); }
-        internal static void EndFrame() { Last = Held; Held = new HashSet<KeyCode>(); }
+        internal static void EndFrame() { Held = new HashSet<KeyCode>(); }
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Last.Contains(key) && !Held.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static Vector3 mousePosition { get; internal set; }
-        public static float GetAxis(string axisName) => 0f;
     }
 }

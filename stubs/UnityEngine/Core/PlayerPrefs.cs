@@ -19,14 +19,11 @@ namespace UnityEngine
             return prefs;
         }
         public static void SetInt(string key, int value) => P[key] = value;
-        public static void SetFloat(string key, float value) => P[key] = value;
         public static void SetString(string key, string value) => P[key] = value;
         public static int GetInt(string key, int defaultValue = 0) => P.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f) => P.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
         public static string GetString(string key, string defaultValue = "") => P.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
         public static bool HasKey(string key) => P.ContainsKey(key);
         public static void DeleteKey(string key) => P.Remove(key);
-        public static void DeleteAll() => P.Clear();
         public static void Save()
         {
             Directory.CreateDirectory(Application.persistentDataPath);

@@ -15,12 +15,11 @@ namespace UnityEngine
         internal static readonly List<Transform> Roots = new List<Transform>();
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
         internal static readonly List<ScriptableObject> Assets = new List<ScriptableObject>();
-        internal static readonly HashSet<Object> DontDestroy = new HashSet<Object>();
         internal static readonly List<(Object obj, float due)> Pending = new List<(Object, float)>();
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
         internal static readonly List<Invocation> Invokes = new List<Invocation>();
         [ThreadStatic] internal static GameObject Constructing;
-        internal class Invocation { internal MonoBehaviour target; internal string method; internal float due; internal bool cancelled; }
+        internal class Invocation { internal MonoBehaviour target; internal string method; internal float due; }
 
         static readonly ConcurrentDictionary<(Type, string), MethodInfo> methods = new ConcurrentDictionary<(Type, string), MethodInfo>();
         internal static MethodInfo Method(Type type, string name) => methods.GetOrAdd((type, name), k =>
@@ -78,7 +77,7 @@ namespace UnityEngine
         {
             if (b.destroyed) return;
             if (!b.awoken && b.go.activeInHierarchy) { b.awoken = true; Call(b, "Awake"); if (b.destroyed) return; }
-            bool act = b.go.activeInHierarchy, want = act && b.enabledFlag && b.awoken;
+            bool act = b.go.activeInHierarchy, want = act && b.awoken;
             if (want && !b.live) { b.live = true; Call(b, "OnEnable"); }
             else if (!want && b.live)
             {
@@ -92,11 +91,10 @@ namespace UnityEngine
             foreach (var c in g.comps.ToArray()) if (c is MonoBehaviour b) Refresh(b);
             foreach (var t in g.tr.children.ToArray()) RefreshTree(t.go);
         }
-        internal static IEnumerable<GameObject> InChildren(GameObject g, bool includeInactive)
+        internal static IEnumerable<GameObject> InChildren(GameObject g)
         {
-            if (!includeInactive && !g.activeInHierarchy) yield break;
             yield return g;
-            foreach (var t in g.tr.children.ToArray()) foreach (var x in InChildren(t.go, includeInactive)) yield return x;
+            foreach (var t in g.tr.children.ToArray()) foreach (var x in InChildren(t.go)) yield return x;
         }
         internal static List<Object> FindAll(Type type, bool includeInactive)
         {
@@ -105,7 +103,7 @@ namespace UnityEngine
             {
                 if (!includeInactive && !g.activeInHierarchy) continue;
                 if (type.IsInstanceOfType(g)) r.Add(g);
-                foreach (var c in g.comps) if (type.IsInstanceOfType(c) && (includeInactive || !(c is Behaviour b) || b.enabled)) r.Add(c);
+                foreach (var c in g.comps) if (type.IsInstanceOfType(c)) r.Add(c);
             }
             r.AddRange(Assets.Where(type.IsInstanceOfType));
             return r;
@@ -128,7 +126,7 @@ namespace UnityEngine
             switch (o)
             {
                 case GameObject g:
-                    var tree = InChildren(g, true).ToList();
+                    var tree = InChildren(g).ToList();
                     var bs = tree.SelectMany(x => x.comps.OfType<MonoBehaviour>()).ToList();
                     foreach (var b in bs) if (b.live && !b.destroyed) { b.live = false; Call(b, "OnDisable"); }
                     foreach (var b in bs) if (b.awoken && !b.destroyed) Call(b, "OnDestroy");
@@ -202,12 +200,7 @@ namespace UnityEngine
             g.tr.lp = src.tr.lp; g.tr.lr = src.tr.lr; g.tr.ls = src.tr.ls;
             map[src] = g;
             map[src.tr] = g.tr;
-            foreach (var c in src.comps.Skip(1))
-            {
-                var n = Create(g, c.GetType());
-                if (c is Behaviour b) ((Behaviour)n).enabledFlag = b.enabledFlag;
-                map[c] = n;
-            }
+            foreach (var c in src.comps.Skip(1)) map[c] = Create(g, c.GetType());
             foreach (var t in src.tr.children) Mirror(t.go, g.tr, map);
             return g;
         }
@@ -265,10 +258,10 @@ namespace UnityEngine
                 foreach (var b in todo) if (b.live && !b.started && !b.destroyed) { b.started = true; Call(b, "Start"); }
             }
             Each("Update");
-            RunCoroutines(false);
+            RunCoroutines();
             foreach (var i in Invokes.ToArray())
             {
-                if (i.cancelled || i.target.destroyed) { Invokes.Remove(i); continue; }
+                if (i.target.destroyed) { Invokes.Remove(i); continue; }
                 if (Time.time < i.due) continue;
                 Invokes.Remove(i);
                 if (Method(i.target.GetType(), i.method) == null) Debug.LogError("Trying to Invoke method: " + i.target.GetType().Name + "." + i.method + " couldn't be called.");
@@ -279,20 +272,19 @@ namespace UnityEngine
             GUILayout.BeginPass();
             Each("OnGUI");
             GUILayout.PendingGuiClick = null;
-            RunCoroutines(true);
             ProcessDestroys();
         }
         static void Each(string message)
         {
             foreach (var b in Behaviours.ToArray()) if (b.live && b.started && !b.destroyed) Call(b, message);
         }
-        static void RunCoroutines(bool endOfFrame)
+        static void RunCoroutines()
         {
             foreach (var c in Coroutines.ToArray())
             {
                 if (c.done) continue;
                 if (c.owner.destroyed) { c.done = true; continue; }
-                if (c.Ready(endOfFrame)) c.Step();
+                if (c.Ready()) c.Step();
             }
             Coroutines.RemoveAll(c => c.done);
         }
@@ -301,7 +293,7 @@ namespace UnityEngine
         {
             foreach (var t in Roots.ToArray()) DestroyNow(t.go);
             foreach (var s in Assets.ToArray()) DestroyNow(s);
-            All.Clear(); Roots.Clear(); Behaviours.Clear(); Assets.Clear(); DontDestroy.Clear(); Pending.Clear(); Coroutines.Clear(); Invokes.Clear();
+            All.Clear(); Roots.Clear(); Behaviours.Clear(); Assets.Clear(); Pending.Clear(); Coroutines.Clear(); Invokes.Clear();
         }
     }
 }

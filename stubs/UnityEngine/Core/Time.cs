@@ -4,12 +4,7 @@ namespace UnityEngine
     public class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
-        public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static float realtimeSinceStartup => (float)EngineHost.Clock.Elapsed.TotalSeconds;
+        public static float maximumDeltaTime { get; } = 1f / 3f;
     }
 }

@@ -8,9 +8,6 @@ namespace UnityEngine
         static Random() { InitState(Environment.TickCount); }
         public static void InitState(int seed) { s0 = (uint)seed; s1 = s0 * 1812433253u + 1; s2 = s1 * 1812433253u + 1; s3 = s2 * 1812433253u + 1; }
         static uint Next() { uint t = s0 ^ (s0 << 11); s0 = s1; s1 = s2; s2 = s3; return s3 = s3 ^ (s3 >> 19) ^ t ^ (t >> 8); }
-        public static float value => (Next() & 0x7FFFFF) / 8388607f;
-        public static float Range(float min, float max) { float t = value; return min * t + max * (1f - t); }
         public static int Range(int min, int max) => min < max ? min + (int)(Next() % (uint)(max - min)) : min > max ? min - (int)(Next() % (uint)(min - max)) : min;
-        public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
     }
 }
