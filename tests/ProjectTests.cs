@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
@@ -68,15 +67,6 @@ public class ProjectTests : SceneTest
     ColmapLoader Open() => Loaded("send Loader LoadProjectFolder " + Root);
 
     static string Selected(ColmapLoader l) => string.Join(",", l.scrollContent.Cast<Transform>().Where(t => t.Find("StrokeFrame").localScale == Vector3.one).Select(t => t.name));
-
-    static int FreePort()
-    {
-        var t = new TcpListener(IPAddress.Loopback, 0);
-        t.Start();
-        int port = ((IPEndPoint)t.LocalEndpoint).Port;
-        t.Stop();
-        return port;
-    }
 
     // Serves one file on 127.0.0.1, answering 206 to ranges when asked to, else 200 with the whole file; keeps the status codes sent.
     static HttpListener Serve(byte[] file, bool ranges, List<int> codes, out string url)

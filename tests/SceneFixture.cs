@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using UnityEngine;
 using Xunit;
 
@@ -29,6 +31,15 @@ public abstract class SceneTest : IDisposable
         string shown = PlayerInput.Execute(inputLine);
         EngineHost.Step();
         return shown;
+    }
+
+    protected static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     protected static bool Until(Func<bool> done, float seconds = 20f) => EngineHost.RunUntil(done, seconds);

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Gsplat;
 using Gsplat.Streaming;
@@ -22,10 +21,7 @@ public class StreamingTests : SceneTest
 
     static HttpListener Serve(string folder, out string url)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
+        url = $"http://127.0.0.1:{FreePort()}/";
         var http = new HttpListener();
         http.Prefixes.Add(url);
         http.Start();

@@ -43,18 +43,11 @@ public static class PlayerInput
 
     static void Send(GameObject go, string method, string[] args)
     {
-        if (args.Length <= 1)
-        {
-            MethodInfo m = go.GetComponents<MonoBehaviour>().Select(c => c.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)).FirstOrDefault(x => x != null);
-            if (args.Length == 0 || m == null) go.SendMessage(method);
-            else go.SendMessage(method, Convert(args[0], m.GetParameters()[0].ParameterType));
-            return;
-        }
-        foreach (var c in go.GetComponents<MonoBehaviour>())
-        {
-            MethodInfo m = c.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            if (m != null) m.Invoke(c, m.GetParameters().Select((q, i) => Convert(args[i], q.ParameterType)).ToArray());
-        }
+        var (target, m) = go.GetComponents<MonoBehaviour>().Select(c => (c, c.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))).FirstOrDefault(x => x.Item2 != null);
+        if (args.Length == 0 || m == null) { go.SendMessage(method); return; }
+        object[] values = args.Select((a, i) => Convert(a, m.GetParameters()[i].ParameterType)).ToArray();
+        if (values.Length == 1) go.SendMessage(method, values[0]);
+        else m.Invoke(target, values);
     }
 
     static void Set(GameObject go, string target, string value)
