@@ -27,11 +27,17 @@ public class ExportTests : SceneTest
         using (var w = new BinaryWriter(File.Create(path)))
         {
             w.Write(Encoding.ASCII.GetBytes($"ply\nformat binary_little_endian 1.0\nelement vertex {pts.Length}\n" + string.Concat(props.Select(p => $"property float {p}\n")) + "end_header\n"));
-            foreach (var p in pts)
-                foreach (float v in new[] { p.x, p.y, p.z, 0.2f, 0.4f, 0.6f, 1f, -3f, -3.5f, -4f, 1f, 0f, 0f, 0f }) w.Write(v);
+            for (int i = 0; i < pts.Length; i++)
+                foreach (float v in new[] { pts[i].x, pts[i].y, pts[i].z }.Concat(Values(i))) w.Write(v);
         }
         return path;
     }
+
+    // Varied colours and log scales, with repeats: f_dc_0..2, opacity, scale_0..2, rot_0..3.
+    static float[] Values(int i) => new[] { i % 7 * 0.1f, i % 11 * 0.05f, i % 13 * 0.03f, 1f, -3f - i % 9 * 0.5f, -2f - i % 17 * 0.3f, -4f + i % 5 * 0.1f, 1f, 0f, 0f, 0f };
+
+    // The value read back is the codebook entry nearest the one written.
+    static void Nearest(JToken codebook, float written, float read) => Assert.True(Math.Abs(read - written) <= codebook.Min(c => Math.Abs((float)c - written)) + 1e-4f, $"{read} for {written}");
 
     static int BE(byte[] b, int at) => b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3];
 
@@ -44,9 +50,10 @@ public class ExportTests : SceneTest
         Run($"set Splat SogMultiLodExporter.path {sog}");
         Run("send Splat ExportLodsRuntime");
         var kept = pts.Where((p, i) => i != 3 && i != 40 && i != 77).ToArray();
+        JObject meta;
         using (var zip = ZipFile.OpenRead(sog))
         {
-            var meta = JObject.Parse(new StreamReader(zip.GetEntry("meta.json").Open()).ReadToEnd());
+            meta = JObject.Parse(new StreamReader(zip.GetEntry("meta.json").Open()).ReadToEnd());
             Assert.Equal(2, (int)meta["version"]);
             Assert.Equal(kept.Length, (int)meta["count"]);
             Assert.Equal(3, meta["means"]["mins"].Count());
@@ -65,6 +72,11 @@ public class ExportTests : SceneTest
         Assert.Equal(kept.Length, back.Count);
         Assert.All(back.Positions, p => Assert.Contains(kept, k => (k - p).magnitude < 2e-3f));
         Assert.All(kept, k => Assert.Contains(back.Positions, p => (k - p).magnitude < 2e-3f));
+        for (int i = 0; i < back.Count; i++)
+        {
+            float[] v = Values(Array.FindIndex(pts, k => (k - back.Positions[i]).magnitude < 2e-3f)), s = { back.Scales[i].x, back.Scales[i].y, back.Scales[i].z }, c = { back.Colors[i].x, back.Colors[i].y, back.Colors[i].z };
+            for (int k = 0; k < 3; k++) { Nearest(meta["scales"]["codebook"], v[4 + k], Mathf.Log(s[k])); Nearest(meta["sh0"]["codebook"], v[k], c[k]); }
+        }
     }
 
     [Fact]

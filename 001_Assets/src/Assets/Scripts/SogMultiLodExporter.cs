@@ -212,7 +212,7 @@ namespace Obnelin
                     for (int ii = r.Item1; ii < r.Item2; ii++)
                     {
                         float v = d[ii]; int b = 0; float m = float.MaxValue;
-                        for (int jj = 0; jj < k; jj++) { float df = Math.Abs(v - c[jj]); if (df < m) { m = df; b = jj; } else if (i > 0) break; }
+                        for (int jj = 0; jj < k; jj++) { float df = Math.Abs(v - c[jj]); if (df < m) { m = df; b = jj; } else if (df > m) break; }
                         pn[b] += v; pt[b]++;
                     }
                     lock (l) { for (int z = 0; z < k; z++) { nc[z] += pn[z]; nt[z] += pt[z]; } }
@@ -226,7 +226,7 @@ namespace Obnelin
         private byte FN(float v, float[] c)
         {
             int b = 0; float m = float.MaxValue;
-            for (int i = 0; i < c.Length; i++) { float d = Math.Abs(v - c[i]); if (d < m) { m = d; b = i; } else break; }
+            for (int i = 0; i < c.Length; i++) { float d = Math.Abs(v - c[i]); if (d < m) { m = d; b = i; } else if (d > m) break; }
             return (byte)b;
         }
 
