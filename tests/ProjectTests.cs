@@ -284,11 +284,14 @@ public class ProjectTests : SceneTest
         Assert.Equal(new[] { Path.Combine(c, "c.jpg") }, l.GetSelectedImagesPaths());
         Assert.True(l.GetAllImagesPaths().SetEquals(new[] { Path.Combine(a, "a.png"), Path.Combine(a, "b.tga"), Path.Combine(c, "c.jpg") }));
         Assert.Subset(l.GetValidImages(), new HashSet<string> { "a.png", "a.tga", "a.jpg", "b.tga", "b.png", "c.jpg", "c.png" });
-        var thumb = GameObject.Find("c.jpg").GetComponent<RawImage>();
+        var thumb = GameObject.Find("b.tga").GetComponent<RawImage>();
         var old = thumb.texture;
-        Run("send Loader ReloadThumbnailsForScan " + c);
+        var tga = File.ReadAllBytes(Path.Combine(a, "b.tga"));
+        tga[14] = 20; // now 40x20: its thumbnail is 180x90
+        File.WriteAllBytes(Path.Combine(a, "b.tga"), tga);
+        Run("send Loader ReloadThumbnailsForScan " + a);
         Assert.True(Until(() => thumb.texture != old));
-        Assert.Equal(90, thumb.texture.height);
+        Assert.Equal((180, 90), (thumb.texture.width, thumb.texture.height));
     }
 
     [Fact]

@@ -49,6 +49,7 @@ namespace UnityEngine
         public bool LoadImage(byte[] data, bool markNonReadable = false)
         {
             ImageResult img;
+            if (data.Length < 2 || !(data[0] == 0x89 && data[1] == 'P' || data[0] == 0xFF && data[1] == 0xD8)) return false; // PNG and JPEG only, as Unity
             try { img = ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); } catch { return false; }
             Size(img.Width, img.Height);
             for (int y = 0; y < height; y++)

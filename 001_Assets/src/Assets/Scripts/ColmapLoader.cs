@@ -358,8 +358,10 @@ public class ColmapLoader : MonoBehaviour
                 if (File.Exists(entry.fullPath))
                 {
                     byte[] data = File.ReadAllBytes(entry.fullPath);
-                    Texture2D tempTex = new Texture2D(2, 2);
-                    tempTex.LoadImage(data);
+                    bool isTGA = entry.fullPath.EndsWith(".tga", StringComparison.OrdinalIgnoreCase);
+                    TGALoader.TGAData tga = isTGA ? TGALoader.DecodeTGA(data) : default;
+                    Texture2D tempTex = isTGA ? new Texture2D(tga.width, tga.height, TextureFormat.RGBA32, false) : new Texture2D(2, 2);
+                    if (isTGA) { tempTex.SetPixels32(tga.pixels); tempTex.Apply(false); } else tempTex.LoadImage(data);
                     Texture2D thumb = ProcessThumbnailGPU(tempTex);
                     
                     entry.sharpness = CalculateSharpnessFast(tempTex.GetPixels32(), tempTex.width, tempTex.height);
