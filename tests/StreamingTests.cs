@@ -81,15 +81,16 @@ public class StreamingTests : SceneTest
                 Assert.True(Mathf.Abs(Vector4.Dot(d.Rotations[i], new Vector4(0.1f, 0.2f, 0.3f, 0.9f).normalized)) > 0.999f);
                 Assert.Equal(0.8f, d.Colors[i].w, 2);
             }
-        Assert.Contains("Visible Splats: 80", GUILayout.Shown);
+        Assert.Contains("Visible Splats: 80\n", Run("gui"));
 
         Camera.main.transform.position = new Vector3(0, 1, -22);
         Assert.True(Until(() => renderer.SplatCount == 20 && Nodes(asset, 1)));
         Run("send Streaming SetPreset Mobile");
         Assert.True(Until(() => Nodes(asset, 2) && asset.GetVisibleSplatCount() == 20));
         int loads = EngineHost.Logs.Count(l => l.message.Contains("[SogStreamableAsset] Loaded"));
-        EngineHost.ClickGuiButton("Reload");
-        Assert.True(Until(() => EngineHost.Logs.Count(l => l.message.Contains("[SogStreamableAsset] Loaded")) > loads && Nodes(asset, 2) && GUILayout.Shown.Contains("Active Nodes: 2")));
+        Run("gui Reload");
+        Assert.True(Until(() => EngineHost.Logs.Count(l => l.message.Contains("[SogStreamableAsset] Loaded")) > loads && Nodes(asset, 2)));
+        Assert.Contains("Active Nodes: 2\n", Run("gui"));
         Run("send Streaming LoadUrl " + Path.Combine(Dir, "lod-meta.json"));
         Assert.NotSame(asset, renderer.StreamableAsset);
         Assert.True(Until(() => renderer.SplatCount == 20 && Nodes(renderer.StreamableAsset, 2)));

@@ -1,5 +1,6 @@
-// Turns one input line into what the user did: a bound button or slider (send), the inspector (set), keys, pointer events, waiting, and what the screen shows.
+// Turns one input line into what the user did: a bound button or slider (send), the inspector (set), keys, pointer events, waiting, OnGUI panels, and what the screen shows.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
@@ -17,6 +18,9 @@ public static class PlayerInput
         string output = "";
         if (p[0] == "key") EngineHost.HoldKeys(p.Skip(1).Select(k => Enum.Parse<KeyCode>(k, true)).ToArray());
         else if (p[0] == "wait") EngineHost.RunFor(float.Parse(p[1], CultureInfo.InvariantCulture));
+        else if (p[0] == "gui" && p.Length > 1) EngineHost.ClickGuiButton(string.Join(" ", p.Skip(1)));
+        else if (p[0] == "gui") output = string.Concat(GUILayout.Shown.Select(s => s + "\n"));
+        else if (!new[] { "send", "set", "click", "enter", "exit", "show" }.Contains(p[0])) throw new ArgumentException("Unknown input line: " + line);
         else
         {
             // An object's name may hold spaces ("Main Camera"): the longest run of words that names one.
@@ -30,7 +34,6 @@ public static class PlayerInput
                 case "set": Set(go, rest[0], string.Join(" ", rest.Skip(1))); break;
                 case "click": case "enter": case "exit": Pointer(p[0], go, rest); break;
                 case "show": output = Show(go.transform, 0); break;
-                default: throw new ArgumentException("Unknown input line: " + line);
             }
         }
         if (output.Length > 0) Console.Write(output);
@@ -39,7 +42,7 @@ public static class PlayerInput
 
     static GameObject Lookup(string name) => GameObject.Find(name) ?? UnityEngine.Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
 
-    static GameObject Find(string name) => Lookup(name) ?? throw new ArgumentException("No object named " + name);
+    static GameObject Find(string name) => Lookup(name) ?? throw new KeyNotFoundException("No object named " + name);
 
     static void Send(GameObject go, string method, string[] args)
     {

@@ -1,5 +1,6 @@
 // The Unity player's part: builds the scene, runs frames, and turns each line of standard input into what the user did.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 public static class Program
@@ -22,7 +23,9 @@ public static class Program
             int comment = line.IndexOf('#');
             if (comment >= 0) line = line.Substring(0, comment);
             if (line.Trim().Length == 0) continue;
-            PlayerInput.Execute(line);
+            try { PlayerInput.Execute(line); }
+            catch (KeyNotFoundException e) { Debug.LogError(e.Message); } // an unknown object name
+            catch (Exception e) { Debug.LogException(e); } // Unity logs what a handler throws and goes on
             EngineHost.Step();
         }
         EngineHost.RunFor(1f);
