@@ -331,6 +331,35 @@ public class ProjectTests : SceneTest
     }
 
     [Fact]
+    public void Camera_OrbitsPansAndScrollsAroundThePointCloudCentre()
+    {
+        Scan("scanA", "a.png");
+        Build();
+        var center = Open().pointCloudBounds.center;
+        var cam = Find<Transform>("Main Camera");
+        float Orbit(string speed)
+        {
+            Run("set OrbitSpeed SliderManager.mainSlider.value " + speed);
+            Vector3 before = cam.position - center;
+            Run("mouse left 20 0");
+            Vector3 after = cam.position - center;
+            Assert.Equal(before.magnitude, after.magnitude, 3);
+            Assert.True(Vector3.Distance(cam.forward, -after.normalized) < 1e-4f);
+            return MathF.Acos(Vector3.Dot(before.normalized, after.normalized)) * Mathf.Rad2Deg;
+        }
+        float angle = Orbit("0.5");
+        Assert.Equal(10f, angle, 1);
+        Assert.Equal(2 * angle, Orbit("1"), 1);
+        Vector3 from = cam.position;
+        Run("mouse right 2 0"); // PanSpeed 1: 2 m sideways, the centre with it
+        Assert.Equal(2f, (cam.position - from).magnitude, 3);
+        center += cam.position - from;
+        float distance = (cam.position - center).magnitude;
+        Run("mouse scroll 1");
+        Assert.Equal(distance - 1f, (cam.position - center).magnitude, 3);
+    }
+
+    [Fact]
     public void ScanList_ListsCapturesAfterTheyAreMoved()
     {
         foreach (var s in new[] { "s2", "s1" }) Directory.CreateDirectory(Path.Combine(EngineHost.PersistentDataPath, "capture", s));

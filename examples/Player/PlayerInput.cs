@@ -1,4 +1,4 @@
-// Turns one input line into what the user did: a bound button or slider (send), the inspector (set), keys, pointer events, waiting, OnGUI panels, and what the screen shows.
+// Turns one input line into what the user did: a bound button or slider (send), the inspector (set), keys, the mouse, pointer events, waiting, OnGUI panels, and what the screen shows.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,6 +18,12 @@ public static class PlayerInput
         string output = "";
         if (p[0] == "key") EngineHost.HoldKeys(p.Skip(1).Select(k => Enum.Parse<KeyCode>(k, true)).ToArray());
         else if (p[0] == "wait") EngineHost.RunFor(float.Parse(p[1], CultureInfo.InvariantCulture));
+        else if (p[0] == "mouse" && p[1] == "scroll") EngineHost.MoveMouse(0f, 0f, float.Parse(p[2], CultureInfo.InvariantCulture));
+        else if (p[0] == "mouse")
+        {
+            EngineHost.HoldKeys(p[1] == "left" ? KeyCode.Mouse0 : KeyCode.Mouse1);
+            EngineHost.MoveMouse(float.Parse(p[2], CultureInfo.InvariantCulture), float.Parse(p[3], CultureInfo.InvariantCulture), 0f);
+        }
         else if (p[0] == "gui" && p.Length > 1) EngineHost.ClickGuiButton(string.Join(" ", p.Skip(1)));
         else if (p[0] == "gui") output = string.Concat(GUILayout.Shown.Select(s => s + "\n"));
         else if (!new[] { "send", "set", "click", "enter", "exit", "show" }.Contains(p[0])) throw new ArgumentException("Unknown input line: " + line);

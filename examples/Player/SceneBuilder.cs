@@ -95,6 +95,7 @@ public static class SceneBuilder
         behaviour.OrbitSpeed = Make("OrbitSpeed", settings).AddComponent<Michsky.MUIP.SliderManager>();
         behaviour.camerasSlider = Make("CamerasSlider", settings).AddComponent<Michsky.MUIP.SliderManager>();
         behaviour.camerasSlider.mainSlider.value = 0.5f;
+        behaviour.OrbitSpeed.mainSlider.value = behaviour.panSpeed.mainSlider.value = 1f;
         behaviour.camerasSlider.gameObject.AddComponent<SizeCamera>();
         Make("MaskOptions").transform.localScale = Vector3.zero;
     }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity player loop (UnityEngine): the host runs frames, holds keys, clicks GUI buttons, resets the scene.
+// Stand-in for the Unity player loop (UnityEngine): the host runs frames, holds keys, moves the mouse, clicks GUI buttons, resets the scene.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -61,6 +61,7 @@ namespace UnityEngine
             return true;
         }
         public static void HoldKeys(params KeyCode[] keys) { foreach (var k in keys) { Input.Next.Add(k); Input.Held.Add(k); } }
+        public static void MoveMouse(float x, float y, float scroll) { Input.NextAxes["Mouse X"] = x; Input.NextAxes["Mouse Y"] = y; Input.NextAxes["Mouse ScrollWheel"] = scroll; }
         public static void ClickGuiButton(string text) => GUILayout.PendingGuiClick = text;
 
         public static void Reset()
@@ -72,7 +73,7 @@ namespace UnityEngine
             Time.time = 0;
             Time.frameCount = 0;
             lastFrame = Clock.Elapsed.TotalSeconds;
-            Input.Held.Clear(); Input.Next.Clear();
+            Input.Held.Clear(); Input.Next.Clear(); Input.NextAxes.Clear();
             GUILayout.Reset();
             lock (Logs) Logs.Clear();
         }

@@ -1,4 +1,5 @@
-// Stand-in for Unity's Input and KeyCode (UnityEngine): keys and mouse buttons held for one frame by EngineHost.HoldKeys.
+// Stand-in for Unity's Input and KeyCode (UnityEngine): keys and mouse buttons (Mouse0, Mouse1) held for one frame by EngineHost.HoldKeys,
+// mouse movement and scroll for one frame by EngineHost.MoveMouse.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -19,9 +20,12 @@ namespace UnityEngine
     public class Input
     {
         internal static HashSet<KeyCode> Held = new HashSet<KeyCode>(), Next = new HashSet<KeyCode>();
-        internal static void BeginFrame() { Held = Next; Next = new HashSet<KeyCode>(); }
-        internal static void EndFrame() { Held = new HashSet<KeyCode>(); }
+        internal static Dictionary<string, float> Axes = new Dictionary<string, float>(), NextAxes = new Dictionary<string, float>();
+        internal static void BeginFrame() { Held = Next; Next = new HashSet<KeyCode>(); Axes = NextAxes; NextAxes = new Dictionary<string, float>(); }
+        internal static void EndFrame() { Held = new HashSet<KeyCode>(); Axes = new Dictionary<string, float>(); }
         public static bool GetKey(KeyCode key) => Held.Contains(key);
+        public static bool GetMouseButton(int button) => Held.Contains(KeyCode.Mouse0 + button);
+        public static float GetAxis(string axisName) => Axes.TryGetValue(axisName, out float v) ? v : 0f;
         public static bool GetKeyDown(KeyCode key) => Held.Contains(key);
     }
 }
