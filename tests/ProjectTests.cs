@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text;
-using System.Threading.Tasks;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -71,38 +70,22 @@ public class ProjectTests : SceneTest
     // Serves one file on 127.0.0.1, answering 206 to ranges when asked to, else 200 with the whole file; keeps the status codes sent.
     static HttpListener Serve(byte[] file, bool ranges, List<int> codes, out string url)
     {
-        url = $"http://127.0.0.1:{FreePort()}/";
-        var server = new HttpListener();
-        server.Prefixes.Add(url);
-        server.Start();
-        Task.Run(async () =>
+        var server = Serve(c =>
         {
-            while (server.IsListening)
+            string range = c.Request.Headers["Range"];
+            int from = 0, to = file.Length - 1;
+            if (ranges && range != null)
             {
-                HttpListenerContext c;
-                try { c = await server.GetContextAsync(); } catch { return; }
-                _ = Task.Run(() =>
-                {
-                    try
-                    {
-                        string range = c.Request.Headers["Range"];
-                        int from = 0, to = file.Length - 1;
-                        if (ranges && range != null)
-                        {
-                            var r = range.Substring(6).Split('-');
-                            from = int.Parse(r[0]); to = Math.Min(to, int.Parse(r[1]));
-                            c.Response.StatusCode = 206;
-                            c.Response.AddHeader("Content-Range", $"bytes {from}-{to}/{file.Length}");
-                        }
-                        lock (codes) codes.Add(c.Response.StatusCode);
-                        c.Response.ContentLength64 = to - from + 1;
-                        c.Response.OutputStream.Write(file, from, to - from + 1);
-                        c.Response.Close();
-                    }
-                    catch (Exception) { }
-                });
+                var r = range.Substring(6).Split('-');
+                from = int.Parse(r[0]); to = Math.Min(to, int.Parse(r[1]));
+                c.Response.StatusCode = 206;
+                c.Response.AddHeader("Content-Range", $"bytes {from}-{to}/{file.Length}");
             }
-        });
+            lock (codes) codes.Add(c.Response.StatusCode);
+            c.Response.ContentLength64 = to - from + 1;
+            c.Response.OutputStream.Write(file, from, to - from + 1);
+            c.Response.Close();
+        }, out url);
         url += "module.zip";
         return server;
     }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
@@ -40,6 +41,25 @@ public abstract class SceneTest : IDisposable
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         return port;
+    }
+
+    // A server on 127.0.0.1 at a free port; each request is answered on its own task.
+    protected static HttpListener Serve(Action<HttpListenerContext> answer, out string url)
+    {
+        url = $"http://127.0.0.1:{FreePort()}/";
+        var server = new HttpListener();
+        server.Prefixes.Add(url);
+        server.Start();
+        Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                HttpListenerContext c;
+                try { c = await server.GetContextAsync(); } catch { return; }
+                _ = Task.Run(() => { try { answer(c); } catch (Exception) { } });
+            }
+        });
+        return server;
     }
 
     protected static bool Until(Func<bool> done, float seconds = 20f) => EngineHost.RunUntil(done, seconds);

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Threading.Tasks;
 using Gsplat;
 using Gsplat.Streaming;
 using Obnelin;
@@ -19,25 +18,13 @@ public class StreamingTests : SceneTest
 
     static Vector3[] Cell(int cell, int n) => Enumerable.Range(0, n).Select(i => new Vector3(cell * 2 - 1.9f + i % 5 * 0.4f, i / 5 % 4 * 0.5f, i / 20 * 0.5f)).ToArray();
 
-    static HttpListener Serve(string folder, out string url)
+    static HttpListener Serve(string folder, out string url) => Serve(c =>
     {
-        url = $"http://127.0.0.1:{FreePort()}/";
-        var http = new HttpListener();
-        http.Prefixes.Add(url);
-        http.Start();
-        Task.Run(async () =>
-        {
-            while (http.IsListening)
-            {
-                var c = await http.GetContextAsync();
-                string file = Path.Combine(folder, c.Request.Url.AbsolutePath.TrimStart('/'));
-                if (File.Exists(file)) c.Response.OutputStream.Write(File.ReadAllBytes(file));
-                else c.Response.StatusCode = 404;
-                c.Response.Close();
-            }
-        });
-        return http;
-    }
+        string file = Path.Combine(folder, c.Request.Url.AbsolutePath.TrimStart('/'));
+        if (File.Exists(file)) c.Response.OutputStream.Write(File.ReadAllBytes(file));
+        else c.Response.StatusCode = 404;
+        c.Response.Close();
+    }, out url);
 
     // The four bundles, exported from the Splat object with SogMultiLodExporter.
     static Vector3[][] Export(string folder)

@@ -16,13 +16,14 @@ public static class PlayerInput
     {
         string[] p = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         string output = "";
+        float Number(int i) => float.Parse(p[i], CultureInfo.InvariantCulture);
         if (p[0] == "key") EngineHost.HoldKeys(p.Skip(1).Select(k => Enum.Parse<KeyCode>(k, true)).ToArray());
-        else if (p[0] == "wait") EngineHost.RunFor(float.Parse(p[1], CultureInfo.InvariantCulture));
-        else if (p[0] == "mouse" && p[1] == "scroll") EngineHost.MoveMouse(0f, 0f, float.Parse(p[2], CultureInfo.InvariantCulture));
+        else if (p[0] == "wait") EngineHost.RunFor(Number(1));
+        else if (p[0] == "mouse" && p[1] == "scroll") EngineHost.MoveMouse(0f, 0f, Number(2));
         else if (p[0] == "mouse")
         {
             EngineHost.HoldKeys(p[1] == "left" ? KeyCode.Mouse0 : KeyCode.Mouse1);
-            EngineHost.MoveMouse(float.Parse(p[2], CultureInfo.InvariantCulture), float.Parse(p[3], CultureInfo.InvariantCulture), 0f);
+            EngineHost.MoveMouse(Number(2), Number(3), 0f);
         }
         else if (p[0] == "gui" && p.Length > 1) EngineHost.ClickGuiButton(string.Join(" ", p.Skip(1)));
         else if (p[0] == "gui") output = string.Concat(GUILayout.Shown.Select(s => s + "\n"));
