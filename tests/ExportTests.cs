@@ -68,6 +68,13 @@ public class ExportTests : SceneTest
                 Assert.True(BE(png, 16) % 4 == 0 && BE(png, 20) % 4 == 0 && BE(png, 16) * BE(png, 20) >= kept.Length);
             }
         }
+        using (var zip = ZipFile.OpenRead(sog)) // splat 0 is the top-left pixel; the unused ones are last
+        {
+            var means = new MemoryStream();
+            zip.GetEntry("means_l.webp").Open().CopyTo(means);
+            byte[] px = SogWebPDecoder.Decode(means.ToArray(), out _, out _);
+            Assert.Equal((255, 0), (px[3], px[^1]));
+        }
         var back = SogDataExtractor.DecodeToSplatData(SogDataExtractor.ExtractFromZip(File.ReadAllBytes(sog)));
         Assert.Equal(kept.Length, back.Count);
         Assert.All(back.Positions, p => Assert.Contains(kept, k => (k - p).magnitude < 2e-3f));

@@ -251,6 +251,14 @@ public class ProjectTests : SceneTest
         Assert.Equal(new[] { "1 0 0 0 255 0 0 0.1 3 0", "4 2 1 2 0 255 0 0.1 3 0" }, File.ReadAllLines(Path.Combine(p2, "points3D.txt")).Where(x => !x.StartsWith("#")));
         Assert.Equal(new[] { 3, 2 }, l.loadedScans.Select(s => s.pointCount));
         Assert.Equal(3, Frusts.Length);
+
+        // A part that fails (its image is already in a leftover part folder) keeps the original folder.
+        string b = Scan("scanB", "d.png", "e.png", "f.png");
+        File.Copy(Path.Combine(b, "d.png"), Path.Combine(Directory.CreateDirectory(b + "_part1").FullName, "d.png"));
+        Loaded("send Project RefreshScansInProject");
+        Run("send Loader SplitAllLoadedScans 2");
+        Assert.True(Until(() => Logged("splittés") == 2 && !bar.activeSelf));
+        Assert.True(File.Exists(Path.Combine(b, "d.png")) && File.Exists(Path.Combine(b, "images.txt")));
     }
 
     [Fact]

@@ -64,6 +64,18 @@ public class SplatTests : SceneTest
         Assert.Equal(new Vector4(1, 0, 0, 0), r.GetRotations()[9]);
         Assert.Equal(Rest(5, 8), RuntimePlyLoader.LoadPly(ply).SHs[5 * 45 + 8]);
         Assert.Contains("SplatCount text=\"80 Splats\"", Run("show Splat"));
+
+        // Double positions and byte colours: each property is read at its own size.
+        string mixed = Path.Combine(Dir, "mixed.ply");
+        using (var w = new BinaryWriter(File.Create(mixed)))
+        {
+            w.Write(Encoding.ASCII.GetBytes("ply\nformat binary_little_endian 1.0\nelement vertex 2\nproperty double x\nproperty double y\nproperty double z\n"
+                + "property uchar red\nproperty uchar green\nproperty uchar blue\nproperty float f_dc_0\nproperty float opacity\nend_header\n"));
+            for (int i = 0; i < 2; i++) { w.Write(1.5 + i); w.Write(2.5); w.Write(3.5); w.Write(new byte[] { 10, 20, 30 }); w.Write(0.25f); w.Write(0f); }
+        }
+        var m = RuntimePlyLoader.LoadPly(mixed);
+        Assert.Equal(new Vector3(2.5f, 2.5f, 3.5f), m.Positions[1]);
+        Assert.Equal(new Vector4(0.25f, 0, 0, 0.5f), m.Colors[1]);
     }
 
     [Fact]
@@ -120,10 +132,19 @@ public class SplatTests : SceneTest
         EngineHost.Step();
         Assert.Equal(20u, r.SplatCount);
 
+        cam.rotation = Quaternion.Euler(0, 180, 0); // turned away without moving: nothing in view
+        EngineHost.Step();
+        Assert.Equal(0u, r.SplatCount);
+        cam.rotation = Quaternion.identity;
+
         cam.position = new Vector3(1, 0.5f, -100);
         EngineHost.Step();
         Assert.Equal(0u, r.SplatCount);
         Assert.Equal(0, vis.visibleSplatCount);
+
+        Run("set Splat ObnelinVisualizer.dynamicStreaming false"); // every chunk loaded up front, even 100 m away
+        Run("send Splat LoadFile");
+        Assert.Equal(20u, r.SplatCount); // forced LOD 2 of both
     }
 
     // A one-chunk .obnelin file: header, chunk table, one LOD, one 28-byte splat.

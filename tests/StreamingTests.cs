@@ -13,8 +13,8 @@ public class StreamingTests : SceneTest
 {
     // Two cells side by side; each has a 40-splat LOD 0 file and a 10-splat file for LODs 1 and 2.
     const string LodMeta = "{\"lodLevels\":3,\"filenames\":[\"a0.sog\",\"b0.sog\",\"a1.sog\",\"b1.sog\"],\"tree\":{\"bound\":{\"min\":[-2,0,0],\"max\":[2,2,1]},\"children\":["
-        + "{\"bound\":{\"min\":[-2,0,0],\"max\":[0,2,1]},\"lods\":{\"_0\":{\"file\":0,\"count\":40},\"_1\":{\"file\":2,\"count\":10},\"_2\":{\"file\":2,\"count\":10}}},"
-        + "{\"bound\":{\"min\":[0,0,0],\"max\":[2,2,1]},\"lods\":{\"_0\":{\"file\":1,\"count\":40},\"_1\":{\"file\":3,\"count\":10},\"_2\":{\"file\":3,\"count\":10}}}]}}";
+        + "{\"bound\":{\"min\":[-2,0,0],\"max\":[0,2,1]},\"lods\":{\"0\":{\"file\":0,\"count\":40},\"1\":{\"file\":2,\"count\":10},\"2\":{\"file\":2,\"count\":10}}},"
+        + "{\"bound\":{\"min\":[0,0,0],\"max\":[2,2,1]},\"lods\":{\"0\":{\"file\":1,\"count\":40},\"1\":{\"file\":3,\"count\":10},\"2\":{\"file\":3,\"count\":10}}}]}}";
 
     static Vector3[] Cell(int cell, int n) => Enumerable.Range(0, n).Select(i => new Vector3(cell * 2 - 1.9f + i % 5 * 0.4f, i / 5 % 4 * 0.5f, i / 20 * 0.5f)).ToArray();
 
@@ -81,6 +81,8 @@ public class StreamingTests : SceneTest
         Run("send Streaming LoadUrl " + Path.Combine(Dir, "lod-meta.json"));
         Assert.NotSame(asset, renderer.StreamableAsset);
         Assert.True(Until(() => renderer.SplatCount == 20 && Nodes(renderer.StreamableAsset, 2)));
+        Run("send Streaming LoadUrl " + url); // the folder: its lod-meta.json is loaded
+        Assert.True(Until(() => renderer.SplatCount == 20 && Nodes(renderer.StreamableAsset, 2)));
 
         var file = ScriptableObject.CreateInstance<SogStreamableAsset>();
         file.CustomConfig = new SogStreamingConfig();
@@ -110,8 +112,12 @@ public class StreamingTests : SceneTest
         var tex = new Texture2D(3, 2, TextureFormat.RGBA32, false);
         tex.SetPixels32(Enumerable.Range(0, 6).Select(i => new Color32((byte)(i * 40), 7, 9, 200)).ToArray());
         byte[] png = tex.EncodeToPNG();
-        byte[] rgba = SogWebPDecoder.Decode(png, out int w, out int h);
-        Assert.Equal((3, 2, 24, 160), (w, h, rgba.Length, (int)rgba[16]));
+        byte[] rgba = SogWebPDecoder.Decode(png, out int w, out int h); // top row first: the texture's row 1, then row 0
+        Assert.Equal((3, 2, 24, 40), (w, h, rgba.Length, (int)rgba[16]));
+        byte[] pixels = Enumerable.Range(0, 24).Select(i => (byte)(i * 10)).ToArray();
+        byte[] webp = Sdcb.SimdCodecs.Webp.WebpEncoder.EncodeLossless(pixels, 3, 2, Sdcb.SimdCodecs.Abstractions.PixelFormat.Rgba32);
+        Assert.Equal(pixels, SogWebPDecoder.Decode(webp, out w, out h));
+        Assert.Equal(pixels[20], SogWebPDecoder.DecodeToTexture(webp).GetPixels32()[2].r); // bottom row first in the texture
         Assert.Equal(200, SogWebPDecoder.DecodeToColors(png, out w, out h)[5].a);
         Assert.Equal((3, 2), (SogWebPDecoder.DecodeToTexture(png).width, SogWebPDecoder.DecodeToTexture(png).height));
         byte[] junk = { 1, 2, 3, 4 };

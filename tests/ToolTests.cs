@@ -194,14 +194,14 @@ public class ToolTests : SceneTest
     public void TokenizerMergesByRankAndPads()
     {
         string vocab = Path.Combine(Dir, "vocab.json"), merges = Path.Combine(Dir, "merges.txt");
-        File.WriteAllText(vocab, "{\"a</w>\": 320, \"!</w>\": 256, \"photo</w>\": 1125, \"ph\": 2, \"o</w>\": 3, \"to</w>\": 4}");
-        File.WriteAllText(merges, "#version: 0.2\np h\no t\not o\nph oto\nt o\n");
+        File.WriteAllText(vocab, "{\"a</w>\": 320, \"!</w>\": 256, \"photo</w>\": 1125, \"ph\": 2, \"ph</w>\": 9, \"o</w>\": 3, \"to</w>\": 4}");
+        File.WriteAllText(merges, "#version: 0.2\np h\no t\not o</w>\nph oto</w>\nt o</w>\n");
         var console = Console.Out;
         var output = new StringWriter();
         Console.SetOut(output);
-        try { Program.Main(new[] { "--tokenize", vocab, merges, "A photo!" }); }
+        try { Program.Main(new[] { "--tokenize", vocab, merges, "A photo! pho" }); }
         finally { Console.SetOut(console); }
-        Assert.Equal(string.Join(" ", new[] { 49406, 320, 1125, 256, 49407 }.Concat(new int[72])), output.ToString().Trim().Split('\n').Last());
+        Assert.Equal(string.Join(" ", new[] { 49406, 320, 1125, 256, 2, 3, 49407 }.Concat(new int[70])), output.ToString().Trim().Split('\n').Last());
     }
 
     [Fact]

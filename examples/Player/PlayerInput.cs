@@ -65,15 +65,23 @@ public static class PlayerInput
         string[] t = target.Split('.');
         Component c = go.GetComponents<Component>().First(x => x.GetType().Name == t[0]);
         object owner = c;
+        var path = new List<(object owner, FieldInfo f, PropertyInfo pr)>();
         for (int i = 1; i < t.Length; i++)
         {
             Type type = owner.GetType();
             FieldInfo f = type.GetField(t[i], BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             PropertyInfo pr = f == null ? type.GetProperty(t[i]) : null;
             Type valueType = f?.FieldType ?? pr.PropertyType;
-            if (i < t.Length - 1) { owner = f != null ? f.GetValue(owner) : pr.GetValue(owner); continue; }
+            if (i < t.Length - 1) { path.Add((owner, f, pr)); owner = f != null ? f.GetValue(owner) : pr.GetValue(owner); continue; }
             object v = Convert(value, valueType);
             if (f != null) f.SetValue(owner, v); else pr.SetValue(owner, v);
+        }
+        // A struct on the way (a position's x) was a copy: write each one back into its owner.
+        for (int j = path.Count - 1; j >= 0 && owner.GetType().IsValueType; j--)
+        {
+            var (o, f, pr) = path[j];
+            if (f != null) f.SetValue(o, owner); else pr.SetValue(o, owner);
+            owner = o;
         }
     }
 

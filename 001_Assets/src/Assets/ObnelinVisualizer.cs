@@ -41,6 +41,7 @@ namespace Obnelin
         private ObnelinLoader.ObnelinFile fileHeader;
         private Dictionary<int, int> currentChunkLODs = new Dictionary<int, int>();
         private Vector3 lastCheckPos;
+        private Quaternion lastCheckRot;
         private Vector3 lastStreamPos;
         private float checkThreshold = 0.1f;
         private float streamThreshold = 2.0f;
@@ -152,13 +153,14 @@ namespace Obnelin
                 frustumPlanes = GeometryUtility.CalculateFrustumPlanes(cam);
 
             bool changed = firstUpdate;
-            bool viewChanged = Vector3.Distance(focusPos, lastCheckPos) > 0.05f || firstUpdate;
+            bool viewChanged = Vector3.Distance(focusPos, lastCheckPos) > 0.05f || firstUpdate || (frustumCulling && cam.transform.rotation != lastCheckRot);
             bool moveChanged  = Vector3.Distance(focusPos, lastStreamPos) > streamThreshold;
 
             if (viewChanged || moveChanged)
             {
                 firstUpdate = false;
                 lastCheckPos = focusPos;
+                lastCheckRot = cam.transform.rotation;
                 if (moveChanged || dynamicStreaming)
                 {
                     lastStreamPos = focusPos;
@@ -189,6 +191,12 @@ namespace Obnelin
                                     changed = true;
                                 }
                             }
+                        }
+                        else if (!loadedChunks.ContainsKey(i))
+                        {
+                            // Without streaming every chunk stays loaded
+                            loadedChunks[i] = ObnelinLoader.LoadChunk(filePath, chunk);
+                            changed = true;
                         }
                     }
                 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 
 public class RuntimePlyLoader
@@ -30,6 +31,8 @@ public class RuntimePlyLoader
             {
                 int vertexCount = 0;
                 List<PropType> schema = new List<PropType>();
+                List<string> types = new List<string>(); // PLY type of each vertex property
+                bool inVertex = false;
                 int shCounter = 0;
 
                 while (true)
@@ -38,16 +41,21 @@ public class RuntimePlyLoader
                     if (line == null) break;
                     line = line.Trim();
 
+                    if (line.StartsWith("format") && line != "format binary_little_endian 1.0") return null; // ASCII and big-endian bodies aren't read
                     if (line.StartsWith("element vertex"))
                     {
                         string[] p = line.Split(' ');
                         if (p.Length >= 3) vertexCount = int.Parse(p[2]);
+                        inVertex = true;
                     }
-                    else if (line.StartsWith("property float") || line.StartsWith("property double"))
+                    else if (line.StartsWith("element")) inVertex = false;
+                    else if (inVertex && line.StartsWith("property"))
                     {
                         string[] p = line.Split(' ');
                         string name = p[p.Length - 1];
-                        schema.Add(MapProperty(name, ref shCounter));
+                        bool isFloat = p[1] == "float" || p[1] == "float32" || p[1] == "double" || p[1] == "float64";
+                        schema.Add(isFloat ? MapProperty(name, ref shCounter) : PropType.Skip);
+                        types.Add(p[1]);
                     }
                     else if (line == "end_header")
                     {
@@ -59,8 +67,8 @@ public class RuntimePlyLoader
                 if (schema.Count == 0) return null;
                 if (vertexCount > int.MaxValue / 45) return null;
 
-                // Every vertex stores one 4-byte value per listed property; the body must hold them all.
-                long requiredBytes = (long)vertexCount * schema.Count * sizeof(float);
+                // Every vertex stores one value of its type per listed property; the body must hold them all.
+                long requiredBytes = (long)vertexCount * types.Sum(TypeSize);
                 if (requiredBytes > fs.Length - fs.Position) return null;
 
                 SplatSceneData data = new SplatSceneData
@@ -88,7 +96,7 @@ public class RuntimePlyLoader
 
                         for (int j = 0; j < propCount; j++)
                         {
-                            float val = br.ReadSingle();
+                            float val = ReadValue(br, types[j]);
                             switch (propArray[j])
                             {
                                 case PropType.X: x = val; break;
@@ -158,6 +166,32 @@ public class RuntimePlyLoader
                     return PropType.SH;
                 }
                 return PropType.Skip;
+        }
+    }
+
+    private static int TypeSize(string type)
+    {
+        switch (type)
+        {
+            case "char": case "uchar": case "int8": case "uint8": return 1;
+            case "short": case "ushort": case "int16": case "uint16": return 2;
+            case "double": case "float64": return 8;
+            default: return 4;
+        }
+    }
+
+    private static float ReadValue(BinaryReader br, string type)
+    {
+        switch (type)
+        {
+            case "char": case "int8": return br.ReadSByte();
+            case "uchar": case "uint8": return br.ReadByte();
+            case "short": case "int16": return br.ReadInt16();
+            case "ushort": case "uint16": return br.ReadUInt16();
+            case "int": case "int32": return br.ReadInt32();
+            case "uint": case "uint32": return br.ReadUInt32();
+            case "double": case "float64": return (float)br.ReadDouble();
+            default: return br.ReadSingle();
         }
     }
 

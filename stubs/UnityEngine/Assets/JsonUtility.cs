@@ -52,6 +52,7 @@ namespace UnityEngine
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
             {
                 var p = base.CreateProperty(member, memberSerialization);
+                p.PropertyName = member.Name; // Unity names a field by its own name, whatever Newtonsoft attributes say
                 p.Readable = p.Writable = true;
                 p.ValueProvider = new NullAsEmpty(p.ValueProvider, ((FieldInfo)member).FieldType);
                 return p;

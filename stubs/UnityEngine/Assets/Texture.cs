@@ -26,6 +26,7 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false) { format = textureFormat; Size(width, height); }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+        public bool Reinitialize(int width, int height) { Size(width, height); return true; }
 
         public Color32[] GetPixels32() => (Color32[])px.Clone();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, px, px.Length);

@@ -351,7 +351,7 @@ public class ColmapLoader : MonoBehaviour
     private IEnumerator ReloadThumbnailsRoutine(string folderPath)
     {
         string targetFolder = Path.GetFullPath(folderPath).TrimEnd(Path.DirectorySeparatorChar);
-        foreach (var entry in globalTimeline)
+        foreach (var entry in globalTimeline.ToList())
         {
             if (entry.parentScan != null && Path.GetFullPath(entry.parentScan.folderPath).TrimEnd(Path.DirectorySeparatorChar) == targetFolder)
             {
@@ -373,7 +373,7 @@ public class ColmapLoader : MonoBehaviour
                     }
                     Destroy(tempTex);
                 }
-                if (entry.uiElement.transform.GetSiblingIndex() % 5 == 0) yield return null; 
+                if (entry.uiElement != null && entry.uiElement.transform.GetSiblingIndex() % 5 == 0) yield return null; 
             }
         }
     }
@@ -381,6 +381,7 @@ public class ColmapLoader : MonoBehaviour
     public void LoadProjectFolder(string rootPath)
     {
         currentProjectRoot = rootPath;
+        StopAllCoroutines(); // le chargement précédent n'ajoute plus rien au nouveau projet
         CleanupScene();
         StartCoroutine(LoadAllScansRoutine(rootPath));
     }
@@ -621,7 +622,7 @@ public class ColmapLoader : MonoBehaviour
         if (!File.Exists(imagesPath) || !File.Exists(pointsPath)) return;
 
         // SAUVEGARDE PREALABLE
-        string backupDir = Path.Combine(folderPath, "_refine_backups", DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+        string backupDir = Path.Combine(folderPath, "_refine_backups", DateTime.Now.ToString("yyyyMMdd_HHmmss_fff"));
         Directory.CreateDirectory(backupDir);
         File.Copy(imagesPath, Path.Combine(backupDir, "images.txt"));
         File.Copy(pointsPath, Path.Combine(backupDir, "points3D.txt"));
@@ -756,7 +757,7 @@ public class ColmapLoader : MonoBehaviour
     {
         bool hasColmap = File.Exists(Path.Combine(folderPath, "cameras.txt"));
         bool hasScanfile = Directory.GetFiles(folderPath, "*scan*.rawscan*").Length > 0;
-        bool hasImages = Directory.GetFiles(folderPath, "*.jpg").Length > 0 || Directory.GetFiles(folderPath, "*.png").Length > 0;
+        bool hasImages = Directory.GetFiles(folderPath, "*.jpg").Length > 0 || Directory.GetFiles(folderPath, "*.png").Length > 0 || Directory.GetFiles(folderPath, "*.tga").Length > 0;
 
         // On doit absolument avoir ou des images, ou du brut pour afficher quelque chose.
         // Si on a SFM mais pas d'images ni de scanfile, on ignore.
@@ -1039,7 +1040,7 @@ public class ColmapLoader : MonoBehaviour
                     tgaData = TGALoader.DecodeTGA(bytes);
                 }
                 return bytes;
-            } catch { return null; }
+            } catch (Exception e) { Debug.LogError($"Aperçu impossible pour {path} : {e.Message}"); return null; }
         });
         while(!task.IsCompleted) yield return null;
         data = task.Result;
@@ -1524,6 +1525,7 @@ public class ColmapLoader : MonoBehaviour
 
         List<string> newFolders = new List<string>();
         string originalFolderPath = scan.folderPath;
+        bool partFailed = false;
 
         for (int part = 0; part < totalParts; part++)
         {
@@ -1538,16 +1540,17 @@ public class ColmapLoader : MonoBehaviour
             if (task.IsFaulted)
             {
                 Debug.LogError($"Erreur lors du split de la partie {part + 1} : {task.Exception}");
+                partFailed = true;
             }
         }
 
         // 3. Décharger proprement le scan original de la mémoire GPU
         UnloadScanCleanly(scan);
 
-        // 4. Suppression du dossier original pour nettoyer le disque
+        // 4. Suppression du dossier original pour nettoyer le disque (gardé si une partie a échoué : ses fichiers n'ont pas tous été copiés)
         try 
         {
-            if (Directory.Exists(originalFolderPath)) 
+            if (!partFailed && Directory.Exists(originalFolderPath)) 
             {
                 Directory.Delete(originalFolderPath, true);
                 Debug.Log($"Dossier original supprimé du disque : {originalFolderPath}");

@@ -50,6 +50,7 @@ namespace Obnelin
             }
             forcePushToQuest = true;
             ExportLodsRuntime();
+            forcePushToQuest = false; // also when the export stopped early
         }
 
         public void ExportLodsRuntime()
@@ -75,7 +76,7 @@ namespace Obnelin
                 for (int i = 0; i < count; i += step)
                 {
                     Vector3 p = pos[i];
-                    if (!float.IsNaN(p.x) && !float.IsNaN(p.y) && !float.IsNaN(p.z) && !float.IsInfinity(p.x))
+                    if (!float.IsNaN(p.x) && !float.IsNaN(p.y) && !float.IsNaN(p.z) && !float.IsInfinity(p.x) && !float.IsInfinity(p.y) && !float.IsInfinity(p.z))
                     { center += p; validSamples++; }
                 }
                 if (validSamples > 0) center /= validSamples;
@@ -87,18 +88,18 @@ namespace Obnelin
             for (int i = 0; i < count; i++)
             {
                 Vector3 p = pos[i];
-                if (float.IsNaN(p.x) || float.IsNaN(p.y) || float.IsNaN(p.z) || float.IsInfinity(p.x)) continue;
+                if (float.IsNaN(p.x) || float.IsNaN(p.y) || float.IsNaN(p.z) || float.IsInfinity(p.x) || float.IsInfinity(p.y) || float.IsInfinity(p.z)) continue;
                 if (autoCleanOutliers && !safeBounds.Contains(p)) continue;
 
                 Vector3 s = scl[i];
-                if (float.IsNaN(s.x) || float.IsNaN(s.y) || float.IsNaN(s.z) || float.IsInfinity(s.x)) continue;
+                if (float.IsNaN(s.x) || float.IsNaN(s.y) || float.IsNaN(s.z) || float.IsInfinity(s.x) || float.IsInfinity(s.y) || float.IsInfinity(s.z)) continue;
 
                 s.x = Mathf.Max(s.x, 1e-20f);
                 s.y = Mathf.Max(s.y, 1e-20f);
                 s.z = Mathf.Max(s.z, 1e-20f);
 
                 Vector4 c = col[i];
-                if (float.IsNaN(c.x) || float.IsNaN(c.w)) continue;
+                if (float.IsNaN(c.x) || float.IsNaN(c.y) || float.IsNaN(c.z) || float.IsNaN(c.w)) continue;
 
                 Vector4 q = rot[i];
                 float mag = Mathf.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
@@ -110,7 +111,7 @@ namespace Obnelin
             Debug.Log($"<color=cyan>[SOG]</color> {valid.Count} splats valides prêts pour l'export.");
             if (valid.Count == 0) return;
 
-            ExportSogFile(path, valid.ToArray());
+            if (!ExportSogFile(path, valid.ToArray())) return;
             Debug.Log("<color=green>[SOG] Fichier SOG généré !</color>");
 
             // Déclenchement automatisé de la conversion
@@ -140,7 +141,7 @@ namespace Obnelin
             }
         }
 
-        private void ExportSogFile(string filePath, Splat[] splats)
+        private bool ExportSogFile(string filePath, Splat[] splats)
         {
             int count = splats.Length;
             Vector3[] pos = new Vector3[count]; Vector4[] rot = new Vector4[count]; Vector3[] scl = new Vector3[count]; Vector4[] col = new Vector4[count];
@@ -175,8 +176,9 @@ namespace Obnelin
                     };
                     WriteEntry(z, "meta.json", Encoding.UTF8.GetBytes(JsonUtility.ToJson(m, true)));
                 }
+                return true;
             }
-            catch (Exception e) { Debug.LogError("[SOG Export] " + e.Message); }
+            catch (Exception e) { Debug.LogError("[SOG Export] " + e.Message); return false; }
         }
 
         private float[] ProcessScalesLogKMeans(ZipArchive z, Vector3[] s, int w, int h, int tp, int n)
@@ -267,7 +269,8 @@ namespace Obnelin
         private ulong EncodeMorton3(uint x, uint y, uint z) => SB(x) | (SB(y) << 1) | (SB(z) << 2);
         private ulong SB(uint a) { ulong x = (a & 1023u) | (ulong)((a & 1023u) << 16); x &= 0x30000FF; x = (x | (x << 8)) & 0x300F00F; x = (x | (x << 4)) & 0x30C30C3; return (x | (x << 2)) & 0x9249249; }
         private T[] Reorder<T>(T[] s, int[] idx) { T[] r = new T[idx.Length]; for (int i = 0; i < idx.Length; i++) r[i] = s[idx[i]]; return r; }
-        private void WriteTexture(ZipArchive z, string n, Color32[] p, int w, int h) { Texture2D t = new Texture2D(w, h, TextureFormat.RGBA32, false, true); t.SetPixels32(p); t.Apply(); byte[] d = t.EncodeToPNG(); UnityEngine.Object.DestroyImmediate(t); WriteEntry(z, n, d); }
+        // Splat i is pixel i from the top-left of the image; the texture keeps the bottom row first
+        private void WriteTexture(ZipArchive z, string n, Color32[] p, int w, int h) { Texture2D t = new Texture2D(w, h, TextureFormat.RGBA32, false, true); Color32[] f = new Color32[p.Length]; for (int y = 0; y < h; y++) Array.Copy(p, y * w, f, (h - 1 - y) * w, w); t.SetPixels32(f); t.Apply(); byte[] d = t.EncodeToPNG(); UnityEngine.Object.DestroyImmediate(t); WriteEntry(z, n, d); }
         private void WriteEntry(ZipArchive z, string n, byte[] d) { using (var s = z.CreateEntry(n).Open()) s.Write(d, 0, d.Length); }
     }
 }

@@ -95,6 +95,6 @@ public class TabsBehaviour : MonoBehaviour
         path = path.Replace("/", "\\");
 
         // Utiliser Process.Start pour ouvrir Explorer
-        Process.Start("explorer.exe", "\"" + path.Replace("\"", "") + "\"");
+        Process.Start("explorer.exe", "\"" + path.Replace("\"", "") + "\"")?.Dispose();
     }
 }

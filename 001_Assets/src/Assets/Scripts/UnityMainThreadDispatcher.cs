@@ -9,14 +9,14 @@ public class UnityMainThreadDispatcher : MonoBehaviour
 
     public void Update()
     {
-        // On vide la file d'attente à chaque image
+        // On vide la file d'attente à chaque image (hors du verrou : ce qu'une action ajoute attend l'image suivante)
+        Action[] actions;
         lock (_executionQueue)
         {
-            while (_executionQueue.Count > 0)
-            {
-                _executionQueue.Dequeue().Invoke();
-            }
+            actions = _executionQueue.ToArray();
+            _executionQueue.Clear();
         }
+        foreach (var action in actions) action.Invoke();
     }
 
     // Méthode utilisée par les threads pour demander une action à Unity

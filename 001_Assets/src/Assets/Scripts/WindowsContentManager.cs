@@ -279,7 +279,7 @@ public class WindowsContentManager : MonoBehaviour
             var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Range = new RangeHeaderValue(start, end);
 
-            using (var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token))
+            using (var response = (await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token)).EnsureSuccessStatusCode())
             using (var stream = await response.Content.ReadAsStreamAsync())
             using (FileStream fs = new FileStream(Path.Combine(tempFolder, $"part_{index}"), FileMode.Create, FileAccess.Write))
             {
@@ -299,7 +299,7 @@ public class WindowsContentManager : MonoBehaviour
     {
         using (HttpClient client = new HttpClient())
         {
-            using (var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token))
+            using (var response = (await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token)).EnsureSuccessStatusCode())
             using (var stream = await response.Content.ReadAsStreamAsync())
             using (FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write))
             {

@@ -1,10 +1,11 @@
 using System;
+using Sdcb.SimdCodecs.Webp;
 using UnityEngine;
 
 namespace Gsplat.Streaming
 {
     /// <summary>
-    /// WebP decoder using Unity's image loading into an RGBA32 texture
+    /// WebP decoder into an RGBA32 texture: Unity's image loading for PNG and JPEG, Sdcb.SimdCodecs.Webp for WebP
     /// </summary>
     public static class SogWebPDecoder
     {
@@ -30,7 +31,7 @@ namespace Gsplat.Streaming
                 // Create a Texture2D and try to load the WebP
                 Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                 
-                if (!tex.LoadImage(webpData))
+                if (!LoadImage(tex, webpData))
                 {
                     Debug.LogError("[SogWebPDecoder] Failed to load WebP image");
                     UnityEngine.Object.Destroy(tex);
@@ -40,17 +41,18 @@ namespace Gsplat.Streaming
                 width = tex.width;
                 height = tex.height;
 
-                // Get pixel data
+                // Get pixel data, top row first as the image stores it (the texture keeps the bottom row first)
                 Color32[] colors = tex.GetPixels32();
                 byte[] rgbaData = new byte[colors.Length * 4];
                 
                 for (int i = 0; i < colors.Length; i++)
                 {
                     // Convert to RGBA
-                    rgbaData[i * 4 + 0] = colors[i].r;
-                    rgbaData[i * 4 + 1] = colors[i].g;
-                    rgbaData[i * 4 + 2] = colors[i].b;
-                    rgbaData[i * 4 + 3] = colors[i].a;
+                    Color32 c = colors[(height - 1 - i / width) * width + i % width];
+                    rgbaData[i * 4 + 0] = c.r;
+                    rgbaData[i * 4 + 1] = c.g;
+                    rgbaData[i * 4 + 2] = c.b;
+                    rgbaData[i * 4 + 3] = c.a;
                 }
 
                 UnityEngine.Object.Destroy(tex);
@@ -80,7 +82,7 @@ namespace Gsplat.Streaming
             {
                 Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                 
-                if (!tex.LoadImage(webpData))
+                if (!LoadImage(tex, webpData))
                 {
                     Debug.LogError("[SogWebPDecoder] Failed to load WebP image");
                     UnityEngine.Object.Destroy(tex);
@@ -115,7 +117,7 @@ namespace Gsplat.Streaming
             {
                 Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                 
-                if (!tex.LoadImage(webpData))
+                if (!LoadImage(tex, webpData))
                 {
                     Debug.LogError("[SogWebPDecoder] Failed to load WebP image");
                     UnityEngine.Object.Destroy(tex);
@@ -129,6 +131,28 @@ namespace Gsplat.Streaming
                 Debug.LogError($"[SogWebPDecoder] Decode error: {ex.Message}");
                 return null;
             }
+        }
+
+        /// <summary>
+        /// Unity's LoadImage reads PNG and JPEG only: WebP is decoded here into the texture, bottom row first as Unity keeps it
+        /// </summary>
+        private static bool LoadImage(Texture2D tex, byte[] data)
+        {
+            if (tex.LoadImage(data)) return true;
+            if (!WebpDecoder.TryReadInfo(data, out WebpInfo info)) return false;
+            byte[] rgba = new byte[info.Width * info.Height * 4];
+            if (!WebpDecoder.TryDecodeTo(data, rgba, 0)) return false;
+
+            tex.Reinitialize(info.Width, info.Height);
+            Color32[] colors = new Color32[info.Width * info.Height];
+            for (int i = 0; i < colors.Length; i++)
+            {
+                int o = ((info.Height - 1 - i / info.Width) * info.Width + i % info.Width) * 4;
+                colors[i] = new Color32(rgba[o], rgba[o + 1], rgba[o + 2], rgba[o + 3]);
+            }
+            tex.SetPixels32(colors);
+            tex.Apply();
+            return true;
         }
 
         /// <summary>

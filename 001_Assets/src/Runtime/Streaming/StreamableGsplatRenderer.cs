@@ -34,6 +34,7 @@ namespace Gsplat.Streaming
         private readonly Dictionary<SogActiveNode, NodeRenderData> _nodeRenderData = new Dictionary<SogActiveNode, NodeRenderData>();
         private Camera _targetCamera;
         private bool _isInitialized;
+        private SogStreamableAsset _ownAsset; // the asset LoadFromUrl/LoadFromFile created
 
         // IGsplat implementation
         public uint SplatCount { get; private set; }
@@ -121,8 +122,9 @@ namespace Gsplat.Streaming
         public void LoadFromUrl(string url, SogStreamingPreset preset = SogStreamingPreset.Desktop)
         {
             Cleanup();
+            if (_ownAsset != null) Destroy(_ownAsset);
             
-            StreamableAsset = ScriptableObject.CreateInstance<SogStreamableAsset>();
+            StreamableAsset = _ownAsset = ScriptableObject.CreateInstance<SogStreamableAsset>();
             StreamableAsset.MetaDataUrl = url;
             StreamableAsset.Preset = preset;
             StreamableAsset.AutoLoad = true;
@@ -136,8 +138,9 @@ namespace Gsplat.Streaming
         public void LoadFromFile(string filePath, SogStreamingPreset preset = SogStreamingPreset.Desktop)
         {
             Cleanup();
+            if (_ownAsset != null) Destroy(_ownAsset);
             
-            StreamableAsset = ScriptableObject.CreateInstance<SogStreamableAsset>();
+            StreamableAsset = _ownAsset = ScriptableObject.CreateInstance<SogStreamableAsset>();
             StreamableAsset.Preset = preset;
             StreamableAsset.AutoLoad = false;
             StreamableAsset.LoadFromFile(filePath);
@@ -373,6 +376,7 @@ namespace Gsplat.Streaming
         private void OnDestroy()
         {
             Cleanup();
+            if (_ownAsset != null) Destroy(_ownAsset);
         }
 
         // === Debug Visualization ===

@@ -231,10 +231,11 @@ namespace Gsplat.Streaming
                 }
             }
 
+            int wasVisible = _visibleNodes.Count;
             _visibleNodes.Clear();
             _visibleNodes.AddRange(newVisibleNodes.Where(n => n.Chunk?.IsLoaded == true));
 
-            if (_visibleNodes.Count > 0)
+            if (_visibleNodes.Count > 0 || wasVisible > 0)
             {
                 OnVisibleNodesChanged?.Invoke(_visibleNodes);
             }

@@ -73,7 +73,7 @@ namespace Gsplat.Streaming
         {
             try
             {
-                var wrapper = JsonUtility.FromJson<SogLodMetaDataWrapper>(json);
+                var wrapper = JsonConvert.DeserializeObject<SogLodMetaDataWrapper>(json); // lods keys are numbers ("0", "1"...), which JsonUtility can't name
                 if (wrapper == null)
                 {
                     Debug.LogError("[SogMetaJsonParser] Failed to parse JSON wrapper");
@@ -176,10 +176,10 @@ namespace Gsplat.Streaming
         [Serializable]
         private class LodsWrapper
         {
-            public LodEntryWrapper _0;
-            public LodEntryWrapper _1;
-            public LodEntryWrapper _2;
-            public LodEntryWrapper _3;
+            [JsonProperty("0")] public LodEntryWrapper _0;
+            [JsonProperty("1")] public LodEntryWrapper _1;
+            [JsonProperty("2")] public LodEntryWrapper _2;
+            [JsonProperty("3")] public LodEntryWrapper _3;
         }
 
         [Serializable]

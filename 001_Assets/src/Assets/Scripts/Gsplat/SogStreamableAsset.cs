@@ -100,7 +100,8 @@ namespace Gsplat.Streaming
                 }
 
                 // 异步加载元数据
-                MetaData = await SogMetaJsonParser.LoadFromUrlAsync(MetaDataUrl);
+                MetaData = await SogMetaJsonParser.LoadFromUrlAsync(MetaDataUrl.EndsWith("lod-meta.json") ? MetaDataUrl : baseUrl + "lod-meta.json");
+                if (!IsLoading) { MetaData = null; return; } // unloaded while awaiting
 
                 if (MetaData == null)
                 {
@@ -152,6 +153,7 @@ namespace Gsplat.Streaming
             try
             {
                 MetaData = await SogMetaJsonParser.LoadFromFileAsync(filePath);
+                if (!IsLoading) { MetaData = null; return; } // unloaded while awaiting
 
                 if (MetaData == null)
                 {

@@ -7,15 +7,13 @@ public class CameraThumbnail : MonoBehaviour, IPointerEnterHandler, IPointerExit
 
     public void OnPointerEnter(PointerEventData eventData)
     {
-        int siblingIndex = transform.GetSiblingIndex();
-        var frust = GameObject.FindGameObjectsWithTag("Frust");
-        frust[siblingIndex].GetComponent<CameraFrustumDrawer>().SetHighlight(true);
+        var frust = System.Array.Find(GameObject.FindGameObjectsWithTag("Frust"), f => f.name == name); // the frustum of this image, if it has one
+        if (frust != null) frust.GetComponent<CameraFrustumDrawer>().SetHighlight(true);
     }
 
     public void OnPointerExit(PointerEventData eventData)
     {
-        int siblingIndex = transform.GetSiblingIndex();
-        var frust = GameObject.FindGameObjectsWithTag("Frust");
-        frust[siblingIndex].GetComponent<CameraFrustumDrawer>().SetHighlight(false);
+        var frust = System.Array.Find(GameObject.FindGameObjectsWithTag("Frust"), f => f.name == name); // the frustum of this image, if it has one
+        if (frust != null) frust.GetComponent<CameraFrustumDrawer>().SetHighlight(false);
     }
 }

@@ -84,13 +84,13 @@ public class SimpleBPETokenizer
         foreach (string token in tokens)
         {
             string tokenWithSuffix = token + "</w>";
-            if (encoder.ContainsKey(tokenWithSuffix))
-            {
-                inputIds.Add(encoder[tokenWithSuffix]);
-            }
-            else if (encoder.ContainsKey(token))
+            if (encoder.ContainsKey(token)) // le dernier morceau d'un mot porte déjà </w>
             {
                 inputIds.Add(encoder[token]);
+            }
+            else if (encoder.ContainsKey(tokenWithSuffix))
+            {
+                inputIds.Add(encoder[tokenWithSuffix]);
             }
         }
 
@@ -109,6 +109,7 @@ public class SimpleBPETokenizer
                 finalTokens[i] = 0; // PAD_TOKEN est souvent 0 pour SD 1.5
             }
         }
+        if (inputIds.Count > maxSequenceLength) finalTokens[maxSequenceLength - 1] = EndToken; // la troncature garde la fin de texte
 
         return finalTokens;
     }
@@ -130,6 +131,7 @@ public class SimpleBPETokenizer
         {
             word.Add(c.ToString());
         }
+        word[word.Count - 1] += "</w>"; // marque de fin de mot, comme dans les règles de fusion
 
         HashSet<string> pairs = GetPairs(word);
         if (pairs.Count == 0)
