@@ -67,10 +67,7 @@ public class ExportTests : SceneTest
                 Assert.Equal("PNG", Encoding.ASCII.GetString(png, 1, 3));
                 Assert.True(BE(png, 16) % 4 == 0 && BE(png, 20) % 4 == 0 && BE(png, 16) * BE(png, 20) >= kept.Length);
             }
-        }
-        using (var zip = ZipFile.OpenRead(sog)) // splat 0 is the top-left pixel; the unused ones are last
-        {
-            var means = new MemoryStream();
+            var means = new MemoryStream(); // splat 0 is the top-left pixel; the unused ones are last
             zip.GetEntry("means_l.webp").Open().CopyTo(means);
             byte[] px = SogWebPDecoder.Decode(means.ToArray(), out _, out _);
             Assert.Equal((255, 0), (px[3], px[^1]));

@@ -7,13 +7,18 @@ public class CameraThumbnail : MonoBehaviour, IPointerEnterHandler, IPointerExit
 
     public void OnPointerEnter(PointerEventData eventData)
     {
-        var frust = System.Array.Find(GameObject.FindGameObjectsWithTag("Frust"), f => f.name == name); // the frustum of this image, if it has one
-        if (frust != null) frust.GetComponent<CameraFrustumDrawer>().SetHighlight(true);
+        Highlight(true);
     }
 
     public void OnPointerExit(PointerEventData eventData)
     {
-        var frust = System.Array.Find(GameObject.FindGameObjectsWithTag("Frust"), f => f.name == name); // the frustum of this image, if it has one
-        if (frust != null) frust.GetComponent<CameraFrustumDrawer>().SetHighlight(false);
+        Highlight(false);
+    }
+
+    // The frustum of this image, if it has one (raw frames have none)
+    private void Highlight(bool on)
+    {
+        var frust = System.Array.Find(GameObject.FindGameObjectsWithTag("Frust"), f => f.name == name);
+        if (frust != null) frust.GetComponent<CameraFrustumDrawer>().SetHighlight(on);
     }
 }
