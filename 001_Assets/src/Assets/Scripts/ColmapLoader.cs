@@ -271,7 +271,7 @@ public class ColmapLoader : MonoBehaviour
             // On cache le panel entier en mettant l'échelle du parent à 0 (évite de perturber le Scroll View)
             showDatasetSample.parent.localScale = Vector3.zero;
             
-            // On récupère la référence du RawImage et sa texture par défaut (le $vcl)
+            // On récupère la référence du RawImage et sa texture par défaut
             previewRawImage = showDatasetSample.GetComponent<RawImage>();
             if (previewRawImage != null)
             {
@@ -595,11 +595,11 @@ public class ColmapLoader : MonoBehaviour
         {
             if (entry.uiElement != null)
             {
-                // Détruire la texture miniature seule (le ScanRetourButton se charge du RawImage)
+                // Détruire la texture miniature seule (l'objet miniature se charge du RawImage)
                 if (entry.uiElement.texture != null)
                     Destroy(entry.uiElement.texture);
                     
-                // Détruire l'objet ScanRetourButton complet (qui inclut le RawImage)
+                // Détruire l'objet miniature complet (qui inclut le RawImage)
                 Destroy(entry.uiElement.gameObject);
             }
             globalTimeline.Remove(entry);
@@ -990,7 +990,7 @@ public class ColmapLoader : MonoBehaviour
             
             if (previewRawImage != null && previewRawImage.texture != null)
             {
-                // Si la texture n'est pas celle du $vcl, on la détruit
+                // Si la texture n'est pas celle par défaut, on la détruit
                 if (previewRawImage.texture != defaultPreviewTexture)
                 {
                     Texture tempTexture = previewRawImage.texture;

@@ -5,7 +5,7 @@ using UnityEngine.Rendering;
 
 namespace Obnelin
 {
-    // spltra文件格式数据结构
+    // obnelin文件格式数据结构
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Pack = 1)]
     public struct ObnelinHeader
     {
