@@ -286,11 +286,11 @@ namespace Obnelin
             Vector3 min = new Vector3(chunk.boundsMinX, chunk.boundsMinY, chunk.boundsMinZ);
             Vector3 max = new Vector3(chunk.boundsMaxX, chunk.boundsMaxY, chunk.boundsMaxZ);
             Vector3 localCenter = (min + max) * 0.5f;
-            Vector3 extends = (max - min) * 0.5f;
+            Vector3 extents = (max - min) * 0.5f;
             Vector3 worldCenter = transform.TransformPoint(localCenter);
-            Vector3 xExt = transform.TransformVector(new Vector3(extends.x, 0, 0));
-            Vector3 yExt = transform.TransformVector(new Vector3(0, extends.y, 0));
-            Vector3 zExt = transform.TransformVector(new Vector3(0, 0, extends.z));
+            Vector3 xExt = transform.TransformVector(new Vector3(extents.x, 0, 0));
+            Vector3 yExt = transform.TransformVector(new Vector3(0, extents.y, 0));
+            Vector3 zExt = transform.TransformVector(new Vector3(0, 0, extents.z));
             Vector3 worldExtents = new Vector3(
                 Mathf.Abs(xExt.x) + Mathf.Abs(yExt.x) + Mathf.Abs(zExt.x),
                 Mathf.Abs(xExt.y) + Mathf.Abs(yExt.y) + Mathf.Abs(zExt.y),

@@ -187,7 +187,7 @@ namespace Obnelin
             Parallel.For(0, n, i => { d[i * 3] = Mathf.Log(Mathf.Max(s[i].x, 1e-20f)); d[i * 3 + 1] = Mathf.Log(Mathf.Max(s[i].y, 1e-20f)); d[i * 3 + 2] = Mathf.Log(Mathf.Max(s[i].z, 1e-20f)); });
             float[] cb = RunKMeans(d, 256, 10);
             Color32[] p = new Color32[tp];
-            Parallel.For(0, n, i => { p[i] = new Color32(FN(Mathf.Log(Mathf.Max(s[i].x, 1e-20f)), cb), FN(Mathf.Log(Mathf.Max(s[i].y, 1e-20f)), cb), FN(Mathf.Log(Mathf.Max(s[i].z, 1e-20f)), cb), 255); });
+            Parallel.For(0, n, i => { p[i] = new Color32(NearestIndex(Mathf.Log(Mathf.Max(s[i].x, 1e-20f)), cb), NearestIndex(Mathf.Log(Mathf.Max(s[i].y, 1e-20f)), cb), NearestIndex(Mathf.Log(Mathf.Max(s[i].z, 1e-20f)), cb), 255); });
             WriteTexture(z, "scales.webp", p, w, h); return cb;
         }
 
@@ -197,7 +197,7 @@ namespace Obnelin
             Parallel.For(0, n, i => { d[i * 3] = c[i].x; d[i * 3 + 1] = c[i].y; d[i * 3 + 2] = c[i].z; });
             float[] cb = RunKMeans(d, 256, 10);
             Color32[] p = new Color32[tp];
-            Parallel.For(0, n, i => { float a = Mathf.Clamp01(c[i].w); p[i] = new Color32(FN(c[i].x, cb), FN(c[i].y, cb), FN(c[i].z, cb), (byte)(a * 255.0f)); });
+            Parallel.For(0, n, i => { float a = Mathf.Clamp01(c[i].w); p[i] = new Color32(NearestIndex(c[i].x, cb), NearestIndex(c[i].y, cb), NearestIndex(c[i].z, cb), (byte)(a * 255.0f)); });
             WriteTexture(z, "sh0.webp", p, w, h); return cb;
         }
 
@@ -225,7 +225,7 @@ namespace Obnelin
             return c;
         }
 
-        private byte FN(float v, float[] c)
+        private byte NearestIndex(float v, float[] c)
         {
             int b = 0; float m = float.MaxValue;
             for (int i = 0; i < c.Length; i++) { float d = Math.Abs(v - c[i]); if (d < m) { m = d; b = i; } else if (d > m) break; }
@@ -266,8 +266,8 @@ namespace Obnelin
             int[] r = new int[n]; for (int i = 0; i < n; i++) r[i] = idx[i].i; return r;
         }
 
-        private ulong EncodeMorton3(uint x, uint y, uint z) => SB(x) | (SB(y) << 1) | (SB(z) << 2);
-        private ulong SB(uint a) { ulong x = (a & 1023u) | (ulong)((a & 1023u) << 16); x &= 0x30000FF; x = (x | (x << 8)) & 0x300F00F; x = (x | (x << 4)) & 0x30C30C3; return (x | (x << 2)) & 0x9249249; }
+        private ulong EncodeMorton3(uint x, uint y, uint z) => ExpandBits(x) | (ExpandBits(y) << 1) | (ExpandBits(z) << 2);
+        private ulong ExpandBits(uint a) { ulong x = (a & 1023u) | (ulong)((a & 1023u) << 16); x &= 0x30000FF; x = (x | (x << 8)) & 0x300F00F; x = (x | (x << 4)) & 0x30C30C3; return (x | (x << 2)) & 0x9249249; }
         private T[] Reorder<T>(T[] s, int[] idx) { T[] r = new T[idx.Length]; for (int i = 0; i < idx.Length; i++) r[i] = s[idx[i]]; return r; }
         // Splat i is pixel i from the top-left of the image; the texture keeps the bottom row first
         private void WriteTexture(ZipArchive z, string n, Color32[] p, int w, int h) { Texture2D t = new Texture2D(w, h, TextureFormat.RGBA32, false, true); Color32[] f = new Color32[p.Length]; for (int y = 0; y < h; y++) Array.Copy(p, y * w, f, (h - 1 - y) * w, w); t.SetPixels32(f); t.Apply(); byte[] d = t.EncodeToPNG(); UnityEngine.Object.DestroyImmediate(t); WriteEntry(z, n, d); }

@@ -24,7 +24,7 @@ public class WindowsContentManager : MonoBehaviour
     private string selectedPath;
     private CancellationTokenSource cts;
     private int _filesMoved;
-    private string currentdown = "";
+    private string currentDownload = "";
     public QuestWatcherUI scanlist;
 
     void Start()
@@ -111,7 +111,7 @@ public class WindowsContentManager : MonoBehaviour
                     long? totalSize = await GetRemoteFileSize(module.link);
                     if (totalSize == null) throw new Exception("Server unreachable.");
 
-                    currentdown = module.folderName;
+                    currentDownload = module.folderName;
 
                     await DownloadSmartAsync(module.link, zipFilePath, totalSize.Value);
 
@@ -335,7 +335,7 @@ public class WindowsContentManager : MonoBehaviour
                 progressBar.currentPercent = percent;
                 progressBar.UpdateUI();
             }
-            if (statusText != null) statusText.text = "Downloading " + currentdown + $" : {percent:F1}%";
+            if (statusText != null) statusText.text = "Downloading " + currentDownload + $" : {percent:F1}%";
         });
     }
 

@@ -28,9 +28,9 @@ public class CameraFrustumDrawer : MonoBehaviour
         DrawFrustum();
     }
 
-    public void SetHighlight(bool isHig)
+    public void SetHighlight(bool highlighted)
     {
-        lineRenderer.material.color = isHig ? new Color(1, 1, 1, 0.6f) : new Color(1, 1, 1, 0.2f);
+        lineRenderer.material.color = highlighted ? new Color(1, 1, 1, 0.6f) : new Color(1, 1, 1, 0.2f);
     }
 
     void Update()
