@@ -49,7 +49,7 @@ namespace Obnelin
                 file.header.gridSize = br.ReadSingle();
 
                 // 44 bytes per chunk table entry (11 fields * 4)
-                if ((long)file.header.chunkCount > (fs.Length - fs.Position) / 44)
+                if (file.header.chunkCount > (fs.Length - fs.Position) / 44)
                     throw new Exception($"Chunk count {file.header.chunkCount} exceeds file size.");
 
                 file.chunks = new ObnelinChunkInfo[file.header.chunkCount];
@@ -74,7 +74,7 @@ namespace Obnelin
                 // 28 bytes per splat; all chunk data must fit in the file
                 long totalChunkSplats = 0;
                 for (int i = 0; i < file.chunks.Length; i++)
-                    totalChunkSplats += (long)file.chunks[i].splatCount;
+                    totalChunkSplats += file.chunks[i].splatCount;
                 if (totalChunkSplats > int.MaxValue || totalChunkSplats * 28 > fs.Length)
                     throw new Exception("Chunk splat counts exceed file size.");
             }
@@ -87,14 +87,14 @@ namespace Obnelin
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read))
             using (var br = new BinaryReader(fs))
             {
-                if ((long)chunk.fileOffset > fs.Length - 4)
+                if (chunk.fileOffset > fs.Length - 4)
                     throw new Exception("Chunk offset lies outside the file.");
 
                 fs.Seek(chunk.fileOffset, SeekOrigin.Begin);
                 
                 // LOD COUNT
                 uint lodCount = br.ReadUInt32();
-                if (lodCount == 0 || (long)lodCount > (fs.Length - fs.Position) / 8)
+                if (lodCount == 0 || lodCount > (fs.Length - fs.Position) / 8)
                     throw new Exception($"Invalid LOD count {lodCount}.");
 
                 result.lodInfos = new List<LodInfo>();
@@ -104,12 +104,12 @@ namespace Obnelin
                         splatCount = br.ReadUInt32(),
                         offsetBytes = br.ReadUInt32()
                     };
-                    if ((long)lod.splatCount > (long)chunk.splatCount)
+                    if (lod.splatCount > chunk.splatCount)
                         throw new Exception($"LOD {i} splat count exceeds chunk splat count.");
                     result.lodInfos.Add(lod);
                 }
 
-                if ((long)chunk.splatCount > (fs.Length - fs.Position) / 28)
+                if (chunk.splatCount > (fs.Length - fs.Position) / 28)
                     throw new Exception($"Chunk splat count {chunk.splatCount} exceeds file size.");
 
                 PackedSplat[] data = new PackedSplat[chunk.splatCount];

@@ -240,7 +240,7 @@ namespace Obnelin
                         if (targetLOD >= lodCount) targetLOD = lodCount - 1;
                         currentChunkLODs[i] = targetLOD;
 
-                        uint count = (uint)data.lodInfos[targetLOD].splatCount;
+                        uint count = data.lodInfos[targetLOD].splatCount;
                         ObnelinLoader.UnpackInto(data.data, (int)count, targetOffset,
                             permPos, permCol, permScales, permRots);
                         targetOffset += (int)count;

@@ -43,8 +43,7 @@ public class ColmapSubsetExtractorRenumber : MonoBehaviour
                 if (imageId >= startId && imageId <= endId)
                 {
                     parts[0] = newId.ToString();
-                    string newLine = string.Join(" ", parts);
-                    extracted.Add(newLine);
+                    extracted.Add(string.Join(" ", parts));
                     newId++;
                 }
             }

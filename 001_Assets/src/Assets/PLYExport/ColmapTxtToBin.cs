@@ -62,7 +62,6 @@ public class ColmapTxtToBin : MonoBehaviour
             if (parts.Length < 10) continue;
             if (!int.TryParse(parts[0], out _)) continue;
 
-            string imageLine = line;
             string pointsLine = "";
 
             // La ligne suivante existe ?
@@ -72,7 +71,7 @@ public class ColmapTxtToBin : MonoBehaviour
                 i++; // on consomme la paire de lignes
             }
 
-            imageEntries.Add((imageLine, pointsLine));
+            imageEntries.Add((line, pointsLine));
         }
 
         // Écrire le nombre d'images → VALIDE

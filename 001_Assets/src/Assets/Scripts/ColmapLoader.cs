@@ -1362,7 +1362,7 @@ public class ColmapLoader : MonoBehaviour
         return list;
     }
 
-    public static System.ValueTuple<List<PointData>, Bounds> LoadPoints(string path)
+    public static (List<PointData>, Bounds) LoadPoints(string path)
     {
         var list = new List<PointData>();
         if (!File.Exists(path)) return (list, new Bounds());
@@ -1459,8 +1459,8 @@ public class ColmapLoader : MonoBehaviour
     private float CalculateSharpness(Texture2D tex) 
     {
         Color[] pixels = tex.GetPixels(tex.width / 4, tex.height / 4, tex.width / 2, tex.height / 2);
-        int w = (int)tex.width / 2;
-        int h = (int)tex.height / 2;
+        int w = tex.width / 2;
+        int h = tex.height / 2;
         float[] grays = pixels.Select(c => c.grayscale).ToArray();
 
         double sum = 0;

@@ -151,7 +151,7 @@ namespace Obnelin
             int[] idx = GenerateMortonIndices(pos, count);
             pos = Reorder(pos, idx); rot = Reorder(rot, idx); scl = Reorder(scl, idx); col = Reorder(col, idx);
 
-            int width = Mathf.CeilToInt(Mathf.Sqrt((float)count) / 4.0f) * 4;
+            int width = Mathf.CeilToInt(Mathf.Sqrt(count) / 4.0f) * 4;
             int height = Mathf.Max(4, Mathf.CeilToInt((float)count / width));
             height = Mathf.CeilToInt(height / 4.0f) * 4;
             int total = width * height;
@@ -239,7 +239,7 @@ namespace Obnelin
             mn = new[] { min.x, min.y, min.z }; mx = new[] { max.x, max.y, max.z };
             float dx = max.x - min.x; if (dx < 1e-9f) dx = 1f; float dy = max.y - min.y; if (dy < 1e-9f) dy = 1f; float dz = max.z - min.z; if (dz < 1e-9f) dz = 1f;
             Color32[] l = new Color32[tp], hi = new Color32[tp];
-            Parallel.For(0, n, i => { int vx = Mathf.Clamp(Mathf.RoundToInt(65535f * (lp[i].x - min.x) / dx), 0, 65535); int vy = Mathf.Clamp(Mathf.RoundToInt(65535f * (lp[i].y - min.y) / dy), 0, 65535); int vz = Mathf.Clamp(Mathf.RoundToInt(65535f * (lp[i].z - min.z) / dz), 0, 65535); l[i] = new Color32((byte)(vx & 0xff), (byte)(vy & 0xff), (byte)(vz & 0xff), (byte)255); hi[i] = new Color32((byte)(vx >> 8), (byte)(vy >> 8), (byte)(vz >> 8), (byte)255); });
+            Parallel.For(0, n, i => { int vx = Mathf.Clamp(Mathf.RoundToInt(65535f * (lp[i].x - min.x) / dx), 0, 65535); int vy = Mathf.Clamp(Mathf.RoundToInt(65535f * (lp[i].y - min.y) / dy), 0, 65535); int vz = Mathf.Clamp(Mathf.RoundToInt(65535f * (lp[i].z - min.z) / dz), 0, 65535); l[i] = new Color32((byte)(vx & 0xff), (byte)(vy & 0xff), (byte)(vz & 0xff), 255); hi[i] = new Color32((byte)(vx >> 8), (byte)(vy >> 8), (byte)(vz >> 8), 255); });
             WriteTexture(z, "means_l.webp", l, w, h); WriteTexture(z, "means_u.webp", hi, w, h);
         }
 

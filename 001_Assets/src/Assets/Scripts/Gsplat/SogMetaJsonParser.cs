@@ -81,15 +81,13 @@ namespace Gsplat.Streaming
                 }
 
                 // 转换为真实的数据结构
-                var result = new SogLodMetaData
+                return new SogLodMetaData
                 {
                     lodLevels = wrapper.lodLevels,
                     filenames = wrapper.filenames,
                     environment = wrapper.environment,
                     tree = ParseOctreeNode(wrapper.tree)
                 };
-
-                return result;
             }
             catch (Exception ex)
             {

@@ -202,8 +202,7 @@ public class SimpleBPETokenizer
             pairs = GetPairs(word);
         }
 
-        string joinedWord = string.Join(" ", word);
-        cache[token] = joinedWord;
+        cache[token] = string.Join(" ", word);
         return word;
     }
 
