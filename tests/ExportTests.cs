@@ -9,7 +9,7 @@ using Obnelin;
 using UnityEngine;
 using Xunit;
 
-// Jobs 20, 21: SOG export of the splat renderer, then build-lod.exe and adb push to the Quest (stand-ins).
+// SOG export of the splat renderer, then build-lod.exe and adb push to the Quest (stand-ins).
 public class ExportTests : SceneTest
 {
     static Vector3[] Points()

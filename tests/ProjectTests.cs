@@ -11,7 +11,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Jobs 1-9 and 11: first-run setup, opening a scan project and what the loaded project offers.
+// First-run setup, opening a scan project and what the loaded project offers.
 public class ProjectTests : SceneTest
 {
     string Root => Path.Combine(Dir, "proj");

@@ -7,7 +7,7 @@ using Obnelin;
 using UnityEngine;
 using Xunit;
 
-// Jobs 19, 22, 23: a 3DGS PLY into the splat renderer, its .obnelin export, and the .obnelin viewer's LOD streaming.
+// A 3DGS PLY into the splat renderer, its .obnelin export, and the .obnelin viewer's LOD streaming.
 public class SplatTests : SceneTest
 {
     const int N = 80; // two 1 m cells of 40 splats

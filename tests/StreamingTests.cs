@@ -8,7 +8,7 @@ using Obnelin;
 using UnityEngine;
 using Xunit;
 
-// Jobs 24, 25: SOG LOD streaming (demo, asset, LOD manager, chunk loader, renderer) and the image decode helpers.
+// SOG LOD streaming (demo, asset, LOD manager, chunk loader, renderer) and the image decode helpers.
 public class StreamingTests : SceneTest
 {
     // Two cells side by side; each has a 40-splat LOD 0 file and a 10-splat file for LODs 1 and 2.

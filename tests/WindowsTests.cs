@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using UnityEngine;
 using Xunit;
 
-// Jobs 10 (captures folder through explorer.exe's stand-in) and 26 (file dialogs through comdlg32.dll's stand-in).
+// The captures folder through explorer.exe's stand-in and the file dialogs through comdlg32.dll's stand-in.
 [Collection("CurrentFolder")]
 public class WindowsTests : SceneTest
 {
