@@ -39,7 +39,7 @@ public class ExportTests : SceneTest
     // The value read back is the codebook entry nearest the one written.
     static void Nearest(JToken codebook, float written, float read) => Assert.True(Math.Abs(read - written) <= codebook.Min(c => Math.Abs((float)c - written)) + 1e-4f, $"{read} for {written}");
 
-    static int BE(byte[] b, int at) => b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3];
+    static int BigEndianInt32(byte[] b, int at) => b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3];
 
     [Fact]
     public void ExportLodsRuntimeWritesSog()
@@ -65,7 +65,7 @@ public class ExportTests : SceneTest
                 var png = new byte[24];
                 zip.GetEntry(name + ".webp").Open().ReadExactly(png);
                 Assert.Equal("PNG", Encoding.ASCII.GetString(png, 1, 3));
-                Assert.True(BE(png, 16) % 4 == 0 && BE(png, 20) % 4 == 0 && BE(png, 16) * BE(png, 20) >= kept.Length);
+                Assert.True(BigEndianInt32(png, 16) % 4 == 0 && BigEndianInt32(png, 20) % 4 == 0 && BigEndianInt32(png, 16) * BigEndianInt32(png, 20) >= kept.Length);
             }
             var means = new MemoryStream(); // splat 0 is the top-left pixel; the unused ones are last
             zip.GetEntry("means_l.webp").Open().CopyTo(means);
